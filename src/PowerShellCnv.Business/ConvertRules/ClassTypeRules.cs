@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using Helpers;
 using SherpaCore;
-using SherpaCore.Design;
 using SherpaCore.Models;
 
 namespace PowerShellCnv.Business.ConvertRules;

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using static Helpers.ClassShould;
 using Helpers;
-using FlowTaskMaker.FlowDesigner;
 using PowerShellCnv.Business.Models;
-using PowerShellCnv.Business.Progresses;
 
 namespace PowerShellCnv.Business
 {

@@ -4,12 +4,33 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Management.Automation.Language;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using Helpers;
 
 namespace PowerShellCnv.Business.Models
 {
 	public partial class ChatGPTFunction : GptFunc
 	{
+		public ChatGPTFunction(in string funcName, IEnumerable<GptFuncArgument> arguments, string internalName, string palettePrefix, bool isDerived)
+			: base(in funcName, arguments, internalName, palettePrefix, isDerived)
+		{
+		}
+
+		/// <summary>
+		/// The GPT arguments of a toolbox item; with <paramref name="all"/> also its properties without a GPT name.
+		/// </summary>
+		private static IEnumerable<GptFuncArgument> getArguments(in ToolboxItemSettings item, ToolboxItemSettings? derivedItem, bool all)
+			=> (derivedItem ?? item).Properties
+				.Where(p => all || p.ChatGPTArgName != null)
+				.Select(p => new GptFuncArgument(
+					p.ChatGPTArgName ?? p.Name,
+					p.Name,
+					p.ChatGPTArgRegex == null ? null : new Regex(p.ChatGPTArgRegex, RegexOptions.IgnoreCase),
+					p.Type,
+					p.IsOut,
+					p.ValueType))
+				.ToList();
+
 		public static ChatGPTFunction CreateFrom(in ToolboxItemSettings item, ToolboxItemSettings derivedItem)
 		{
 			var protoNameSp = derivedItem?.ProtoName ?? item.ProtoName ?? item.ChatGPTFuncName;

@@ -65,8 +65,7 @@ class ClassSwitchRule : ClassNodeRule<SwitchStatement>, ContainerConvertResult.I
         //
         // 一個目のswitchResultをタテに(if-elseの如く)つなげていく
         //
-        SwitchConvertResult firstResult = new(), preResult;
-        firstResult.HeadItem = DesignerItem.Create(context.BlocksPalette, "SwitchCase", null);
+        SwitchConvertResult firstResult = new() { HeadItem = DesignerItem.Create(context.BlocksPalette, "SwitchCase", null) }, preResult;
         firstResult.HeadItem.Content.Properties["Statement"].Value = statement;
         preResult = firstResult;
         if (caseBlockListList.Count() > 0)
@@ -75,8 +74,7 @@ class ClassSwitchRule : ClassNodeRule<SwitchStatement>, ContainerConvertResult.I
 
             foreach (var sublist in caseBlockListList.Skip(1))
             {
-                SwitchConvertResult switchResult = new();
-                switchResult.HeadItem = DesignerItem.Create(context.BlocksPalette, "SwitchCase", null);
+                SwitchConvertResult switchResult = new() { HeadItem = DesignerItem.Create(context.BlocksPalette, "SwitchCase", null) };
                 ConvertOneSwitchResult(in switchResult, in statement, sublist, in context);
                 preResult.AddResult(switchResult);
 

@@ -8,19 +8,17 @@ class ClassTryCatchFinRule : ClassNodeRule<Try>
 {
     protected override RuleConvertResult _convert(in Try node, in ClassConvertContext context)
     {
-        TryCatchConvertResult result = new();
+        // Pallet Items
+        TryCatchConvertResult result = new() { HeadItem = DesignerItem.Create(context.BlocksPalette, "TryCatchContainer", null) };
 
         {
-            // Pallet Items
-            result.HeadItem = DesignerItem.Create(context.BlocksPalette, "TryCatchContainer", null);
 
             // Try
             var tryResult = _convertNode(node.Block, in context);
             result.AddResult(tryResult);
 
             // add return or stop to try block
-            var returnOrStop = new RuleConvertResult();
-            returnOrStop.HeadItem = DesignerItem.Create(context.BlocksPalette, "ReturnOrStop", null);
+            var returnOrStop = new RuleConvertResult { HeadItem = DesignerItem.Create(context.BlocksPalette, "ReturnOrStop", null) };
             result.AddResult(returnOrStop);
 
             foreach (var cat in node.Catches)

@@ -11,6 +11,7 @@ namespace PowerShellCnv.Business.Models;
 
 public partial class ClassChatGPTFunctionPalette
 {
+    private readonly Lazy<IReadOnlyDictionary<string, ChatGPTFunction>> _FunctionsDic;
     public ClassChatGPTFunctionPalette(ClassBlocksPalette blocksPalette)
     {
         _FunctionsDic = null!;

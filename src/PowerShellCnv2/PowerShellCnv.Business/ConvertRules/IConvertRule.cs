@@ -1,0 +1,8 @@
+namespace PowerShellCnv.Business.ConvertRules;
+
+/// <summary>
+/// Rule that converts a PowerShell node into SHERPA blocks.
+/// </summary>
+internal interface IConvertRule
+{
+}
