@@ -34,7 +34,7 @@ internal abstract class ClassRuleBase : IConvertRule
         if (PaletteDic.ContainsKey(nodeType))
         {
             var (instance, method) = PaletteDic[nodeType];
-            var r = (RuleConvertResult)method.Invoke(instance, new object[] { node, context });
+            var r = (RuleConvertResult)method.Invoke(instance, BindingFlags.DoNotWrapExceptions, null, new object[] { node, context }, null);
             return r;
         }
         else
