@@ -32,7 +32,8 @@ public partial class ClassChatGPTFunctionPalette
         {
             if (func.PalettePrefix != palettePrefix)
             {
-                sb.AppendLine().AppendLine();
+                if (sb.Length > 0)
+                    sb.AppendLine();
                 palettePrefix = func.PalettePrefix;
             }
             sb.Append(func.ToText()).AppendLine();
