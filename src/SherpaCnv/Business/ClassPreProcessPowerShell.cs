@@ -208,12 +208,13 @@ namespace PowerShellCnv.Business
             else
             {
                 var commandElements = commandAst2.CommandElements.Skip(1).ToList();
+                string tail = rhs.Substring(commandAst2.Extent.EndOffset);
                 var gptFuncArguments = func.Arguments.Where(a => a.IsOut);
                 if (commandElements.Count() == 0)
                 {
                     if (gptFuncArguments.Count() == 1)
                     {
-                        rhs = $"{func.FuncName} -{gptFuncArguments.First().FuncArgName} ([ref]${varName})";
+                        rhs = $"{func.FuncName} -{gptFuncArguments.First().FuncArgName} ([ref]${varName}){tail}";
                     }
                     else
                     {
@@ -238,7 +239,7 @@ namespace PowerShellCnv.Business
                             argValues.Insert(
                                 funcArgument.FindIndex(a => a.IsOut),
                                 $"[ref] ${varName}");
-                            rhs = $"{func.FuncName}({string.Join(", ", argValues)})";
+                            rhs = $"{func.FuncName}({string.Join(", ", argValues)}){tail}";
                         }
                     }
                     else
@@ -252,7 +253,7 @@ namespace PowerShellCnv.Business
                 {
                     if (gptFuncArguments.Count() == 1)
                     {
-                        rhs += $" -{gptFuncArguments.First().FuncArgName} ([ref]${varName})";
+                        rhs = rhs.Insert(commandAst2.Extent.EndOffset, $" -{gptFuncArguments.First().FuncArgName} ([ref]${varName})");
                     }
                     else
                     {

@@ -289,6 +289,7 @@ namespace PowerShellCnv.Business.Sherpa
 
             ProcessData.ClassFriendToLinker.get_DesignerItems(in sherpaPage).Remove(item);
             var outConnection = outConnections.First();
+            ProcessData.ClassFriendToLinker.get_Connections(in sherpaPage).Remove(outConnection);
             var inConnections = sherpaPage.Connections.Where(c => c.SinkID == itemId).ToList();
             foreach (var inConnection in inConnections)
             {
