@@ -246,9 +246,6 @@ public sealed class Try(TryStatementAst ast, Block block, IEnumerable<CatchClaus
 
 public sealed class CatchClause(CatchClauseAst ast, Block block) : Node(ast)
 {
-    /// <summary>The exception types as written, empty for a catch-all.</summary>
-    public IEnumerable<string> Types { get; } = ast.CatchTypes.Select(t => t.TypeName.FullName).ToList();
-
     public Block Block { get; } = block;
     public override IEnumerable<Node> Children => [Block];
 }

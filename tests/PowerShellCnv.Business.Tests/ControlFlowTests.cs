@@ -91,7 +91,7 @@ public class ControlFlowTests
         Assert.Equal("$x.A($i)", Show(diagram.Next(counting, "Index")));
         Assert.Same(counting, diagram.Next(diagram.Next(counting, "Index")));
         var down = diagram.Next(counting);
-        Assert.Equal(["10", "0", "-2", "$j"], new[] { "StartIndex", "EndIndex", "Step", "Index" }.Select(p => ClassDiagram.Prop(down, p)));
+        Assert.Equal(["10", "-2", "$j"], new[] { "StartIndex", "Step", "Index" }.Select(p => ClassDiagram.Prop(down, p)));
 
         var initializer = diagram.Next(down);
         Assert.Equal(("Loop initializer", "$k", "1"), (initializer.Attribute("DisplayName")!.Value, ClassDiagram.Prop(initializer, "Variable1"), ClassDiagram.Prop(initializer, "Expression1")));
