@@ -33,6 +33,11 @@ internal sealed class ClassDiagram
     public static string Prop(XElement item, string name)
         => item.Element("Properties")!.Elements().Single(p => (string?)p.Attribute("Name") == name).Value;
 
+    public static string[] Props(XElement item, params string[] names) => names.Select(n => Prop(item, n)).ToArray();
+
+    /// <summary>The InvokeExpression block whose first expression this is.</summary>
+    public XElement Invoke(string expression) => Blocks("InvokeExpression").Single(i => Prop(i, "Expression1") == expression);
+
     public XElement Property(string name) => Properties.Single(p => (string?)p.Attribute("Name") == name);
 
     /// <summary>The item that the connector of an item leads to.</summary>

@@ -10,9 +10,6 @@ public class ControlFlowTests
     /// <summary>The first InvokeExpression's expression, or the block's name.</summary>
     private static string Show(XElement item) => Name(item) == "InvokeExpression" ? ClassDiagram.Prop(item, "Expression1") : Name(item);
 
-    private static XElement Invoke(ClassDiagram diagram, string expression)
-        => diagram.Blocks("InvokeExpression").Single(i => ClassDiagram.Prop(i, "Expression1") == expression);
-
     [Fact]
     public void If_elseif_else_branch_on_Yes_and_No_and_join_what_follows()
     {
@@ -35,10 +32,10 @@ public class ControlFlowTests
         var elseIf = diagram.Next(first, "No");
         Assert.Equal("$a >= 4 -and $a < 5 -and $a <= 6", ClassDiagram.Prop(elseIf, "Condition"));
         Assert.Equal(("$x.A()", "$x.B()", "$x.C()"), (Show(diagram.Next(first, "Yes")), Show(diagram.Next(elseIf, "Yes")), Show(diagram.Next(elseIf, "No"))));
-        var second = diagram.Next(Invoke(diagram, "$x.A()"));
-        Assert.All(new[] { "$x.B()", "$x.C()" }, e => Assert.Same(second, diagram.Next(Invoke(diagram, e))));
+        var second = diagram.Next(diagram.Invoke("$x.A()"));
+        Assert.All(new[] { "$x.B()", "$x.C()" }, e => Assert.Same(second, diagram.Next(diagram.Invoke(e))));
         var third = diagram.Next(second, "Yes");
-        Assert.Same(third, diagram.Next(Invoke(diagram, "$x.D()")));
+        Assert.Same(third, diagram.Next(diagram.Invoke("$x.D()")));
         Assert.Equal("$x.F()", Show(diagram.Next(third, "No")));
         Assert.Contains(diagram.Messages(MsgCategoryEm.Warrning), m => m.Message.Contains("should have 4 parameters"));
         Assert.Contains(diagram.Connections, c => c.Attribute("SourceConnectorName")!.Value == "No" && c.Attribute("SinkConnectorName")!.Value == "InputLeft");
@@ -67,8 +64,8 @@ public class ControlFlowTests
         var second = diagram.Next(first, "Default");
         Assert.Equal(("SwitchCase", "$v", "6"), (Name(second), ClassDiagram.Prop(second, "Statement"), ClassDiagram.Prop(second, "Condition1")));
         Assert.Equal(("$x.F()", "$x.G()"), (Show(diagram.Next(second, "Yes1")), Show(diagram.Next(second, "Default"))));
-        var after = Invoke(diagram, "$x.H()");
-        Assert.All("ABCDEFG", c => Assert.Same(after, diagram.Next(Invoke(diagram, $"$x.{c}()"))));
+        var after = diagram.Invoke("$x.H()");
+        Assert.All("ABCDEFG", c => Assert.Same(after, diagram.Next(diagram.Invoke($"$x.{c}()"))));
         diagram.AssertWellFormed();
     }
 
@@ -97,7 +94,7 @@ public class ControlFlowTests
         Assert.Equal(("Loop initializer", "$k", "1"), (initializer.Attribute("DisplayName")!.Value, ClassDiagram.Prop(initializer, "Variable1"), ClassDiagram.Prop(initializer, "Expression1")));
         var loop = diagram.Next(initializer);
         Assert.Equal(("While", "$k < $n"), (Name(loop), ClassDiagram.Prop(loop, "Condition")));
-        var incrementor = diagram.Next(Invoke(diagram, "$x.C($k)"));
+        var incrementor = diagram.Next(diagram.Invoke("$x.C($k)"));
         Assert.Equal(("Loop incrementor", "$k * 2"), (incrementor.Attribute("DisplayName")!.Value, ClassDiagram.Prop(incrementor, "Expression1")));
         Assert.Same(loop, diagram.Next(incrementor));
         var continueIf = diagram.Next(loop, "Iteration");
@@ -167,7 +164,7 @@ public class ControlFlowTests
         Assert.Equal("ReturnOrStop", Name(diagram.Next(throwIf, "No")));
         Assert.Equal("$x.B()", Show(diagram.Next(container, "Error")));
         var finallyBody = diagram.Next(container, "Out");
-        Assert.Same(finallyBody, diagram.Next(Invoke(diagram, "$x.B()")));
+        Assert.Same(finallyBody, diagram.Next(diagram.Invoke("$x.B()")));
         var forEach = diagram.Next(finallyBody);
         var switchCase = diagram.Next(forEach, "Item");
         Assert.Equal("ReturnOrStop", Name(diagram.Next(switchCase, "Default")));

@@ -1,15 +1,9 @@
-using System.Xml.Linq;
 using PowerShellCnv.Business.Models;
 
 namespace PowerShellCnv.Business.Tests;
 
 public class OfficeAndJumpTests
 {
-    private static string[] Props(XElement item, params string[] names) => names.Select(n => ClassDiagram.Prop(item, n)).ToArray();
-
-    private static XElement Invoke(ClassDiagram diagram, string expression)
-        => diagram.Blocks("InvokeExpression").Single(i => ClassDiagram.Prop(i, "Expression1") == expression);
-
     [Fact]
     public void Excel_automation_becomes_Excel_blocks()
     {
@@ -27,10 +21,10 @@ public class OfficeAndJumpTests
 
         Assert.DoesNotContain(diagram.Items, i => i.Descendants("Property").Any(p => p.Value.Contains(".Visible")));
         Assert.Equal(["$xl", "$wb", "True", "\"C:\\a.xlsx\"", "True"],
-            Props(diagram.Single("OpenExcelDocument"), "ExcelInstance", "ExcelWorkbookInstance", "UseCOM", "Path", "Visible"));
-        Assert.Equal(["$wb", "1", "2", "3", "$v"], Props(diagram.Single("GetExcelCellValue"), "ExcelWorkbookInstance", "Worksheet", "Row", "Col", "Result"));
-        Assert.Equal(["$wb", "1", "$rows", "$cols"], Props(diagram.Single("GetExcelCountColRow"), "ExcelWorkbookInstance", "Worksheet", "RowCount", "ColumnCount"));
-        Assert.Equal(["$null", "$wb"], Props(diagram.Single("CloseExcelDocument"), "ExcelInstance", "ExcelWorkbookInstance"));
+            ClassDiagram.Props(diagram.Single("OpenExcelDocument"), "ExcelInstance", "ExcelWorkbookInstance", "UseCOM", "Path", "Visible"));
+        Assert.Equal(["$wb", "1", "2", "3", "$v"], ClassDiagram.Props(diagram.Single("GetExcelCellValue"), "ExcelWorkbookInstance", "Worksheet", "Row", "Col", "Result"));
+        Assert.Equal(["$wb", "1", "$rows", "$cols"], ClassDiagram.Props(diagram.Single("GetExcelCountColRow"), "ExcelWorkbookInstance", "Worksheet", "RowCount", "ColumnCount"));
+        Assert.Equal(["$null", "$wb"], ClassDiagram.Props(diagram.Single("CloseExcelDocument"), "ExcelInstance", "ExcelWorkbookInstance"));
         Assert.Equal(["xl", "wb", "ws", "v", "rg", "rows", "cols"], diagram.Properties.Select(p => p.Attribute("Name")!.Value));
         diagram.AssertWellFormed();
     }
@@ -46,10 +40,10 @@ public class OfficeAndJumpTests
             """);
 
         var open = diagram.Single("OpenWordDocument");
-        Assert.Equal(["$word", "$doc", "True", "\"C:\\a.docx\"", "False"], Props(open, "WordInstance", "WordDocumentInstance", "UseCOM", "Path", "Visible"));
+        Assert.Equal(["$word", "$doc", "True", "\"C:\\a.docx\"", "False"], ClassDiagram.Props(open, "WordInstance", "WordDocumentInstance", "UseCOM", "Path", "Visible"));
         var save = diagram.Next(open);
-        Assert.Equal(["$null", "$doc", "\"C:\\b.docx\""], Props(save, "WordInstance", "WordDocumentInstance", "Path"));
-        Assert.Equal(["$null", "$doc"], Props(diagram.Next(save), "WordInstance", "WordDocumentInstance"));
+        Assert.Equal(["$null", "$doc", "\"C:\\b.docx\""], ClassDiagram.Props(save, "WordInstance", "WordDocumentInstance", "Path"));
+        Assert.Equal(["$null", "$doc"], ClassDiagram.Props(diagram.Next(save), "WordInstance", "WordDocumentInstance"));
         Assert.Equal("CloseWordDocument", diagram.Next(save).Attribute("InternalName")!.Value);
     }
 
@@ -74,11 +68,11 @@ public class OfficeAndJumpTests
             """);
 
         var check = diagram.Next(diagram.Start);
-        Assert.Same(Invoke(diagram, "$x.C()"), diagram.Next(check, "Yes"));
-        Assert.Same(Invoke(diagram, "$x.C()"), diagram.Next(Invoke(diagram, "$x.B()")));
-        var abort = diagram.Next(Invoke(diagram, "$x.D()"));
+        Assert.Same(diagram.Invoke("$x.C()"), diagram.Next(check, "Yes"));
+        Assert.Same(diagram.Invoke("$x.C()"), diagram.Next(diagram.Invoke("$x.B()")));
+        var abort = diagram.Next(diagram.Invoke("$x.D()"));
         Assert.Equal("AbortContainer", abort.Attribute("InternalName")!.Value);
-        Assert.Same(Invoke(diagram, "$x.F()"), diagram.Next(abort));
+        Assert.Same(diagram.Invoke("$x.F()"), diagram.Next(abort));
         Assert.Empty(diagram.Blocks("PointConnector"));
         diagram.AssertWellFormed();
 
@@ -105,12 +99,12 @@ public class OfficeAndJumpTests
             $r = $y + 1 # ConnectorError 5
             """);
 
-        var block = Invoke(diagram, "$x.A()");
-        Assert.Equal(["1", "2", "$flag"], Props(block, "ErrorLevel", "ReportLevel", "ErrorMessage"));
-        Assert.Same(Invoke(diagram, "$x.Err()"), diagram.Next(block, "Error"));
-        Assert.Same(Invoke(diagram, "$x.Ok()"), diagram.Next(block));
+        var block = diagram.Invoke("$x.A()");
+        Assert.Equal(["1", "2", "$flag"], ClassDiagram.Props(block, "ErrorLevel", "ReportLevel", "ErrorMessage"));
+        Assert.Same(diagram.Invoke("$x.Err()"), diagram.Next(block, "Error"));
+        Assert.Same(diagram.Invoke("$x.Ok()"), diagram.Next(block));
         Assert.Empty(diagram.Blocks("IfCondition"));
-        Assert.Equal(["\"a.txt\"", "$t", "3", "4"], Props(diagram.Single("ReadTextFile"), "Path", "Result", "ErrorLevel", "ReportLevel"));
+        Assert.Equal(["\"a.txt\"", "$t", "3", "4"], ClassDiagram.Props(diagram.Single("ReadTextFile"), "Path", "Result", "ErrorLevel", "ReportLevel"));
         Assert.Equal(["$r = $y + 1 # ConnectorError 5: the 'ConnectorError' comment should have 2 parameters."],
             diagram.Messages(MsgCategoryEm.Warrning).Select(m => m.Message));
         diagram.AssertWellFormed();

@@ -5,8 +5,6 @@ namespace PowerShellCnv.Business.Tests;
 
 public class PaletteFunctionTests
 {
-    private static string[] Props(XElement item, params string[] names) => names.Select(n => ClassDiagram.Prop(item, n)).ToArray();
-
     [Fact]
     public void The_function_list_gives_each_function_once_grouped_by_prefix()
     {
@@ -35,12 +33,12 @@ public class PaletteFunctionTests
             $x.After()
             """);
 
-        var reads = diagram.Blocks("ReadTextFile").Select(i => Props(i, "Path", "Result")).ToList();
+        var reads = diagram.Blocks("ReadTextFile").Select(i => ClassDiagram.Props(i, "Path", "Result")).ToList();
         Assert.Equal([["\"a.txt\"", "$r1"], ["\"b.txt\"", "$r2"], ["\"c.txt\"", "$r3"], ["\"d.txt\"", ""], ["", ""]], reads);
         Assert.Equal(["Unknown parameter 'Nope' for 'Files_ReadTextFile'"], diagram.Messages(MsgCategoryEm.Critical).Select(m => m.Message));
         Assert.Contains(diagram.Messages(MsgCategoryEm.Warrning), m => m.Message.Contains("some wrong in the function arguments"));
-        Assert.Equal(["\"a,b\"", ",;", "$parts"], Props(diagram.Single("SplitText"), "Text", "Separators", "Result"));
-        Assert.Equal(["$l", "$h", "$t", "$l", "$h", "$t"], Props(diagram.Single("ManLoop"), "OutList", "OutHashtable", "OutTable", "InList", "InHashtable", "InTable"));
+        Assert.Equal(["\"a,b\"", ",;", "$parts"], ClassDiagram.Props(diagram.Single("SplitText"), "Text", "Separators", "Result"));
+        Assert.Equal(["$l", "$h", "$t", "$l", "$h", "$t"], ClassDiagram.Props(diagram.Single("ManLoop"), "OutList", "OutHashtable", "OutTable", "InList", "InHashtable", "InTable"));
         var dialog = diagram.Single("OpenFileDialog");
         Assert.Same(diagram.Next(dialog), diagram.Next(dialog, "Cancel"));
     }
@@ -61,7 +59,7 @@ public class PaletteFunctionTests
         Assert.Equal(["notepad.exe", null], selector.Elements("UIElement").Select(e => (string?)e.Attribute("ProcessName")));
         Assert.Equal("push button", (string?)selector.Elements().Last().Attribute("ControlType"));
         Assert.Equal("True", ClassDiagram.Prop(clicks[0], "DoubleClick"));
-        Assert.Equal(["<Selector><UIElement Name='x' /></Selector>", "Right", "False"], Props(clicks[1], "Selector", "Button", "DoubleClick"));
+        Assert.Equal(["<Selector><UIElement Name='x' /></Selector>", "Right", "False"], ClassDiagram.Props(clicks[1], "Selector", "Button", "DoubleClick"));
         Assert.Equal(2, diagram.Blocks("ToDoBlock").Count());
         Assert.Collection(diagram.Messages(MsgCategoryEm.ConvertingCritical),
             m => Assert.Contains("INVALID_SELECTOR_FORMAT", m.Message),
@@ -86,12 +84,12 @@ public class PaletteFunctionTests
             [Files_ReadTextFile]::Invoke("j.txt", [ref]$r10)
             """);
 
-        var reads = diagram.Blocks("ReadTextFile").Select(i => Props(i, "Path", "Result")).ToList();
+        var reads = diagram.Blocks("ReadTextFile").Select(i => ClassDiagram.Props(i, "Path", "Result")).ToList();
         Assert.Equal([["\"a.txt\"", "$r1"], ["\"d.txt\"", ""], ["\"e.txt\"", "$r5"], ["$path", "$r6"], ["\"g.txt\"", "$r7"],
                       ["\"h.txt\"", "$r8"], ["\"i.txt\"", "$r9"], ["\"j.txt\"", "$r10"]], reads);
         Assert.Equal("[Files]::ReadTextFile | Out-Null", diagram.Blocks("ReadTextFile").Last().Attribute("DisplayName")!.Value);
         Assert.Equal("$r2", ClassDiagram.Prop(diagram.Single("OpenFileDialog"), "Result"));
-        Assert.Equal(["\"a,b\"", ",", "$r3"], Props(diagram.Single("SplitText"), "Text", "Separators", "Result"));
+        Assert.Equal(["\"a,b\"", ",", "$r3"], ClassDiagram.Props(diagram.Single("SplitText"), "Text", "Separators", "Result"));
         Assert.Equal(["PreProcessor: Strange code: $r4 = Files_ReadTextFile(\"d.txt\")"], diagram.Messages(MsgCategoryEm.PreProcessing).Select(m => m.Message));
         Assert.Equal(12, diagram.Items.Count);
     }
