@@ -67,6 +67,19 @@ public class ControlFlowTests
         var after = diagram.Invoke("$x.H()");
         Assert.All("ABCDEFG", c => Assert.Same(after, diagram.Next(diagram.Invoke($"$x.{c}()"))));
         diagram.AssertWellFormed();
+
+        var noDefault = new ClassDiagram("""
+            switch ($v) { 1 { $x.A() } }
+            $x.B()
+            do { switch ($v) { 2 { $x.C() } } } while ($d)
+            switch ($v) { 3 { $x.E() } }
+            """);
+        Assert.Same(noDefault.Invoke("$x.B()"), noDefault.Next(noDefault.Next(noDefault.Start), "Default"));
+        var doSwitch = noDefault.Next(noDefault.Invoke("$x.B()"));
+        var doCondition = noDefault.Next(noDefault.Invoke("$x.C()"));
+        Assert.Same(doCondition, noDefault.Next(doSwitch, "Default"));
+        Assert.Equal("ReturnOrStop", Name(noDefault.Next(noDefault.Next(doCondition, "No"), "Default")));
+        noDefault.AssertWellFormed();
     }
 
     [Fact]

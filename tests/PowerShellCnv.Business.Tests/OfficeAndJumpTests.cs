@@ -83,6 +83,15 @@ public class OfficeAndJumpTests
             """);
         Assert.Equal(["There is goto to unknown labels: Nowhere", "There is labels without goto: Unused"],
             unmatched.Messages(MsgCategoryEm.Linking).Select(m => m.Message).Take(2));
+
+        var colons = new ClassDiagram("""
+            Remove-Item "C:\Temp\old.txt"
+            $list.Add("key: value")
+            $log.Add("please goto settings")
+            """);
+        Assert.Equal(["Remove-Item \"C:\\Temp\\old.txt\"", "$list.Add(\"key: value\")", "$log.Add(\"please goto settings\")"],
+            ClassDiagram.Props(colons.Single("InvokeExpression"), "Expression1", "Expression2", "Expression3"));
+        Assert.Empty(colons.Messages(MsgCategoryEm.Linking));
     }
 
     [Fact]

@@ -115,6 +115,8 @@ namespace PowerShellCnv.Business.Sherpa
                             var lastCaseItem = switchResult.Results.Last();
                             LinkNextTo(in lastCaseItem, in next, in connections);
                         }
+                        else
+                            connections.Add(switchResult.HeadItem.To(next, "Default", "Input"));
                         break;
                     }
                 case SequenceConvertResult sequenceResult:
@@ -314,6 +316,12 @@ namespace PowerShellCnv.Business.Sherpa
                                 var noItem = connections.FirstOrDefault(c => c.SourceID == item.ID && c.SourceConnectorName == "No");
                                 if (noItem is null)
                                     connections.Add(item.To(stop, "No", FixInConnector(in stop, "InputLeft")));
+                                break;
+                            }
+                        case SwitchConvertResult:
+                            {
+                                if (!connections.Any(c => c.SourceID == item.ID && c.SourceConnectorName == "Default"))
+                                    connections.Add(item.To(stop, "Default", "Input"));
                                 break;
                             }
                         case WhileConvertResult:
@@ -782,6 +790,8 @@ namespace PowerShellCnv.Business.Sherpa
             {
                 if (switchResult.Results.Count() > 0)
                     AddContainerLastItems(lastItems, switchResult.Results.Last());
+                else
+                    lastItems.Add(switchResult);
                 foreach (var caseKey in switchResult.AllCasesKeys)
                 {
                     var caseResults = switchResult[caseKey];

@@ -26,13 +26,13 @@ internal abstract class ClassNodeRule<T> : ClassRuleBase
     /// The high-performance <see cref="Regex"/> instance for matching goto statements. The label name is captured in the <c>label</c> group.
     /// </remarks>
     private static readonly Regex GotoRegex
-        = new(@"\s*goto\s+(?<label>[\w\s]+)\s*", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        = new(@"^\s*goto\s+(?<label>[\w\s]+)\s*$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <remarks>
     /// The high-performance Regex instance for matching label statements. The label name is captured in the <c>label</c> group.
     /// </remarks>
     private static readonly Regex LabelRegex
-        = new(@"\s*(?<label>[\w\s]+)\s*:\s*", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        = new(@"^\s*(?<label>[\w\s]+)\s*:\s*$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <remarks>
     /// The high-performance Regex instance for matching Excel workbook open statements. The variable name is captured in the <c>varName</c> group.
