@@ -146,6 +146,9 @@ public class ControlFlowTests
         Assert.Equal("ReturnOrStop", Name(diagram.Next(forEach)));
         Assert.DoesNotContain(diagram.Items, i => Name(i) == "While" && i != loop);
         diagram.AssertWellFormed();
+
+        var lastIf = new ClassDiagram("do { if ($a) { $x.A() } } while ($b)");
+        Assert.Same(lastIf.Next(lastIf.Invoke("$x.A()")), lastIf.Next(lastIf.Next(lastIf.Start), "No"));
     }
 
     [Fact]

@@ -782,6 +782,8 @@ namespace PowerShellCnv.Business.Sherpa
             {
                 if (ifResult.Else.Count() > 0)
                     AddContainerLastItems(lastItems, ifResult.Else.Last());
+                else
+                    lastItems.Add(ifResult);
                 if (ifResult.Results.Count() > 0)
                     AddContainerLastItems(lastItems, ifResult.Results.Last());
             }
