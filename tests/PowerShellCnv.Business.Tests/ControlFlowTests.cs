@@ -147,8 +147,10 @@ public class ControlFlowTests
         Assert.DoesNotContain(diagram.Items, i => Name(i) == "While" && i != loop);
         diagram.AssertWellFormed();
 
-        var lastIf = new ClassDiagram("do { if ($a) { $x.A() } } while ($b)");
-        Assert.Same(lastIf.Next(lastIf.Invoke("$x.A()")), lastIf.Next(lastIf.Next(lastIf.Start), "No"));
+        var lastIf = new ClassDiagram("do { if ($a) { $x.A() } elseif ($c) { $x.C() } } while ($b)");
+        var lastCondition = lastIf.Next(lastIf.Invoke("$x.A()"));
+        Assert.Same(lastCondition, lastIf.Next(lastIf.Next(lastIf.Next(lastIf.Start), "No"), "No"));
+        Assert.Same(lastCondition, lastIf.Next(lastIf.Invoke("$x.C()")));
     }
 
     [Fact]

@@ -774,10 +774,11 @@ namespace PowerShellCnv.Business.Sherpa
 
         }
 
-        private static IEnumerable<RuleConvertResult> GetContainerLastItems(in ContainerConvertResult containerConvertRes)
+        private static IEnumerable<RuleConvertResult> GetContainerLastItems(in ContainerConvertResult containerConvertRes) => GetLastItems(containerConvertRes.Results.Last());
+
+        private static IEnumerable<RuleConvertResult> GetLastItems(in RuleConvertResult lastResult)
         {
             List<RuleConvertResult> lastItems = new();
-            RuleConvertResult lastResult = containerConvertRes.Results.Last();
             if (lastResult is IfConvertResult ifResult)
             {
                 if (ifResult.Else.Count() > 0)
@@ -808,6 +809,9 @@ namespace PowerShellCnv.Business.Sherpa
 
         private static void AddContainerLastItems(in List<RuleConvertResult> convertItems, in RuleConvertResult convertRes)
         {
+            if (convertRes is IfConvertResult or SwitchConvertResult)
+                convertItems.AddRange(GetLastItems(convertRes));
+            else
             if (convertRes is ContainerConvertResult containerRes)
                 convertItems.AddRange(GetContainerLastItems(containerRes));
             else
