@@ -241,10 +241,11 @@ internal record SwitchConvertResult :ContainerConvertResult  {
     public IEnumerable<string> AllCasesKeys => CasesDic.Keys;
     public IEnumerable<RuleConvertResult> this[string caseKey] => CasesDic[caseKey];
     public void AddToCase(in string caseKey,in RuleConvertResult result) {
-        if (result is not EmptyConvertResult) { 
+        if (!CasesDic.ContainsKey(caseKey)) {
             ClassShould.True(CasesDic.Count<MaxCases);
-            if (!CasesDic.ContainsKey(caseKey))
-                CasesDic[caseKey] = [];
+            CasesDic[caseKey] = [];
+        }
+        if (result is not EmptyConvertResult) { 
             foreach (RuleConvertResult res in RuleConvertResult.toFlatResults(in result))  { 
                 res.Parent= this; CasesDic[caseKey].Add(res); 
             };

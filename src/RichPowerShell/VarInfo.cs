@@ -44,7 +44,7 @@ namespace PowerShellCnv.Business
             Type = typeof(object);
             TypeName = commandAst.CommandElements.Last().Extent.Text;
             IsGlobal = isGlobal;
-            IsComObject = commandAst.CommandElements.FirstOrDefault(x => x.Extent.Text == "-ComObject") != null;
+            IsComObject = commandAst.CommandElements.FirstOrDefault(x => x.Extent.Text.Equals("-ComObject", StringComparison.OrdinalIgnoreCase)) != null;
         }
 
         private VarInfo(in bool isGlobal, in string name, in Type type, in InitConstantParam? initConstant = null)
@@ -254,7 +254,7 @@ namespace PowerShellCnv.Business
 
         internal static MatchCollection FindMatche(in string varName, in string sourceCode)
         {
-            Regex regex = new Regex(@"\$" + varName + @"\b");
+            Regex regex = new Regex(@"\$\{?(global:)?" + Regex.Escape(varName) + @"\b", RegexOptions.IgnoreCase);
             return regex.Matches(sourceCode);
         }
 
@@ -264,7 +264,7 @@ namespace PowerShellCnv.Business
         /// </summary>
         internal static Type? MatchingFunctionToGptFunction(string varName, in string sourceCode, ClassChatGPTFunctionPalette funcsPalette)
         {
-            Regex funcShortTypeRegex = new Regex(@"(?<func>\w+)\(.*\[(?<type>\w+)\]\s+\$" + varName + @"\b");
+            Regex funcShortTypeRegex = new Regex(@"(?<func>\w+)\(.*\[(?<type>\w+)\]\s+\$" + Regex.Escape(varName) + @"\b", RegexOptions.IgnoreCase);
             var matches = funcShortTypeRegex.Matches(sourceCode);
 
             foreach (Match match in matches)
@@ -281,7 +281,7 @@ namespace PowerShellCnv.Business
                     int to = sourceCode.IndexOf(')', groupFuncName.Index + funcName.Length + 1);
                     var funcArguSource = sourceCode.SubstringBetween(ref from, ref to);
                     var argumentPos =
-                        funcArguSource.Split(',').ToList().FindIndex(x => x.Contains(varName));
+                        funcArguSource.Split(',').ToList().FindIndex(x => Regex.IsMatch(x, @"\$" + Regex.Escape(varName) + @"\b", RegexOptions.IgnoreCase));
 
                     if (argumentPos >= 0 && argumentPos < chatFuncMaybe.Arguments.Count())
                     {

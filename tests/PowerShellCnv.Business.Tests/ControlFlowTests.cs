@@ -69,16 +69,20 @@ public class ControlFlowTests
         diagram.AssertWellFormed();
 
         var noDefault = new ClassDiagram("""
-            switch ($v) { 1 { $x.A() } }
+            switch ($v) { 1 { $x.A() } 4 { break } 5 { } }
             $x.B()
-            do { switch ($v) { 2 { $x.C() } } } while ($d)
-            switch ($v) { 3 { $x.E() } }
+            do { switch ($v) { 2 { $x.C() } 6 { } } } while ($d)
+            switch ($v) { 7 { break } 3 { $x.E() } }
             """);
         Assert.Same(noDefault.Invoke("$x.B()"), noDefault.Next(noDefault.Next(noDefault.Start), "Default"));
         var doSwitch = noDefault.Next(noDefault.Invoke("$x.B()"));
         var doCondition = noDefault.Next(noDefault.Invoke("$x.C()"));
         Assert.Same(doCondition, noDefault.Next(doSwitch, "Default"));
-        Assert.Equal("ReturnOrStop", Name(noDefault.Next(noDefault.Next(doCondition, "No"), "Default")));
+        Assert.Same(doCondition, noDefault.Next(doSwitch, "Yes2"));
+        var lastSwitch = noDefault.Next(doCondition, "No");
+        Assert.Equal("ReturnOrStop", Name(noDefault.Next(lastSwitch, "Default")));
+        Assert.Equal(("ReturnOrStop", "$x.E()"), (Name(noDefault.Next(lastSwitch, "Yes1")), Show(noDefault.Next(lastSwitch, "Yes2"))));
+        Assert.All(new[] { "Yes2", "Yes3" }, c => Assert.Same(noDefault.Invoke("$x.B()"), noDefault.Next(noDefault.Next(noDefault.Start), c)));
         noDefault.AssertWellFormed();
     }
 
@@ -101,7 +105,7 @@ public class ControlFlowTests
         Assert.Equal("$x.A($i)", Show(diagram.Next(counting, "Index")));
         Assert.Same(counting, diagram.Next(diagram.Next(counting, "Index")));
         var down = diagram.Next(counting);
-        Assert.Equal(["10", "-2", "$j"], new[] { "StartIndex", "Step", "Index" }.Select(p => ClassDiagram.Prop(down, p)));
+        Assert.Equal(["10", "0 + 1", "-2", "$j"], new[] { "StartIndex", "EndIndex", "Step", "Index" }.Select(p => ClassDiagram.Prop(down, p)));
 
         var initializer = diagram.Next(down);
         Assert.Equal(("Loop initializer", "$k", "1"), (initializer.Attribute("DisplayName")!.Value, ClassDiagram.Prop(initializer, "Variable1"), ClassDiagram.Prop(initializer, "Expression1")));

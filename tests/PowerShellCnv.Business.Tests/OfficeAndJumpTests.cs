@@ -27,6 +27,13 @@ public class OfficeAndJumpTests
         Assert.Equal(["$null", "$wb"], ClassDiagram.Props(diagram.Single("CloseExcelDocument"), "ExcelInstance", "ExcelWorkbookInstance"));
         Assert.Equal(["xl", "wb", "ws", "v", "rg", "rows", "cols"], diagram.Properties.Select(p => p.Attribute("Name")!.Value));
         diagram.AssertWellFormed();
+
+        var unknownApp = new ClassDiagram("""
+            $wb = $app.Workbooks.Open("C:\a.xlsx")
+            $doc = $app.Documents.Open("C:\a.docx")
+            """);
+        Assert.Equal(["$app.Workbooks.Open(\"C:\\a.xlsx\")", "$app.Documents.Open(\"C:\\a.docx\")"],
+            ClassDiagram.Props(unknownApp.Single("Assign"), "Expression1", "Expression2"));
     }
 
     [Fact]
@@ -36,6 +43,7 @@ public class OfficeAndJumpTests
             $word = New-Object -ComObject Word.Application
             $doc = $word.Documents.Open("C:\a.docx")
             $doc.SaveAs([ref]"C:\b.docx")
+            $doc.SaveAs("C:\c.docx")
             $doc.Close()
             """);
 
@@ -43,8 +51,10 @@ public class OfficeAndJumpTests
         Assert.Equal(["$word", "$doc", "True", "\"C:\\a.docx\"", "False"], ClassDiagram.Props(open, "WordInstance", "WordDocumentInstance", "UseCOM", "Path", "Visible"));
         var save = diagram.Next(open);
         Assert.Equal(["$null", "$doc", "\"C:\\b.docx\""], ClassDiagram.Props(save, "WordInstance", "WordDocumentInstance", "Path"));
-        Assert.Equal(["$null", "$doc"], ClassDiagram.Props(diagram.Next(save), "WordInstance", "WordDocumentInstance"));
-        Assert.Equal("CloseWordDocument", diagram.Next(save).Attribute("InternalName")!.Value);
+        var saveString = diagram.Next(save);
+        Assert.Equal(["SaveWordDocument", "\"C:\\c.docx\""], [saveString.Attribute("InternalName")!.Value, ClassDiagram.Prop(saveString, "Path")]);
+        Assert.Equal(["$null", "$doc"], ClassDiagram.Props(diagram.Next(saveString), "WordInstance", "WordDocumentInstance"));
+        Assert.Equal("CloseWordDocument", diagram.Next(saveString).Attribute("InternalName")!.Value);
     }
 
     [Fact]

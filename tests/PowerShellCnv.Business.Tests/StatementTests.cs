@@ -41,9 +41,12 @@ public class StatementTests
         var diagram = new ClassDiagram("""
             $count = 5
             $count += 2
+            $global:seen = $null
+            $x.Use($global:seen)
             """);
 
         Assert.Equal("5", diagram.Property("count").Attribute("Value")!.Value);
+        Assert.Equal("True", diagram.Property("seen").Attribute("IsGlobal")!.Value);
         var assign = diagram.Single("Assign");
         Assert.Equal("$count", ClassDiagram.Prop(assign, "Variable1"));
         Assert.Equal("$count + (2)", ClassDiagram.Prop(assign, "Expression1"));

@@ -70,9 +70,9 @@ internal class ClassForRule : ClassNodeRule<ForStatement>
             var (adder, suffix) = be.Operator switch
             {
                 PowerShellParser.Common.BinaryOperator.CompareLessOrEqual => (1, ""),
-                PowerShellParser.Common.BinaryOperator.CompareLower => (1, " + 1"),
-                PowerShellParser.Common.BinaryOperator.CompareGreaterOrEqual => (-1, " + 1"),
-                PowerShellParser.Common.BinaryOperator.CompareGreater => (-1, ""),
+                PowerShellParser.Common.BinaryOperator.CompareLower => (1, " - 1"),
+                PowerShellParser.Common.BinaryOperator.CompareGreaterOrEqual => (-1, ""),
+                PowerShellParser.Common.BinaryOperator.CompareGreater => (-1, " + 1"),
                 _ => throw new Exception($"Unexpected binary expression type in For condition: {condition.OriginalSource}")
             };
             if (Math.Sign(adder) == Math.Sign(signedStep))

@@ -112,7 +112,7 @@ namespace PowerShellCnv.Business.Models
 						var pipeline = (PipelineAst)pipeExpr.Pipeline;
 						Expression<Func<bool>> expr = () => pipeline.PipelineElements.Count == 1;
 						ClassShould.True(ref expr);
-						var arrayExpr = (pipeline.PipelineElements.First() as CommandExpressionAst).Expression;
+						var arrayExpr = (pipeline.PipelineElements.First() as CommandExpressionAst)?.Expression ?? pipeExpr;
 						if (arrayExpr is ArrayLiteralAst arrayLiteral)
 						{
 							var argumnts = this.Arguments;
@@ -314,7 +314,7 @@ namespace PowerShellCnv.Business.Models
 				GptFuncArgument arg = arguments.ElementAt(j);
 				ExpressionAst callArg = (ExpressionAst)arrayLiteral.Elements[j];
 				var callArgValue = getCallArgValue(callArg);
-				if (arg.Type == SherpaCoreBase.Models.PropertyTypeEm.ArrayOfString)
+				if (arg.Type is SherpaCoreBase.Models.PropertyTypeEm.ArrayOfString or SherpaCoreBase.Models.PropertyTypeEm.ArrayOfIntegersString)
 				{
 					callArgValue = callArgValue.UnwrapQuotes();
 				}

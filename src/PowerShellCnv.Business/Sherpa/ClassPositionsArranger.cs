@@ -91,7 +91,7 @@ namespace PowerShellCnv.Business.Sherpa
                     });
                     if (otherClaster != otherClasters.Last())
                     {
-                        topShift += otherClaster.Max(i => i.Bottom) + VerticalGap;
+                        topShift = otherClaster.Max(i => i.Bottom) + VerticalGap;
                     }
                 }
             }

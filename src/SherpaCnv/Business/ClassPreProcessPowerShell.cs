@@ -241,6 +241,10 @@ namespace PowerShellCnv.Business
                                 $"[ref] ${varName}");
                             rhs = $"{func.FuncName}({string.Join(", ", argValues)}){tail}";
                         }
+                        else
+                        {
+                            rhs = AssignToFunc(line, rhs, varAssignToFuncMatch, func, logger);
+                        }
                     }
                     else
                     {

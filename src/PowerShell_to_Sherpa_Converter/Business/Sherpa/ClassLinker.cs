@@ -104,11 +104,18 @@ namespace PowerShellCnv.Business.Sherpa
                 case SwitchConvertResult switchResult:
                     {
 
+                        int i = 1;
                         foreach (var caseKey in switchResult.AllCasesKeys)
                         {
                             var caseResults = switchResult[caseKey];
-                            var lastCaseItem = caseResults.Last();
-                            LinkNextTo(in lastCaseItem, in next, in connections);
+                            if (!caseResults.Any())
+                                connections.Add(switchResult.HeadItem.To(next, $"Yes{i}", "Input"));
+                            else
+                            {
+                                var lastCaseItem = caseResults.Last();
+                                LinkNextTo(in lastCaseItem, in next, in connections);
+                            }
+                            i++;
                         }
                         if (switchResult.Results.Any())
                         {
@@ -215,7 +222,8 @@ namespace PowerShellCnv.Business.Sherpa
                     {
                         var casesRsults = switchResult[key];
                         linkResults(casesRsults, connections, cancellation);
-                        connections.Add(switchResult.HeadItem.To(casesRsults.First().HeadItem, $"Yes{i}", "InputLeft"));
+                        if (casesRsults.Any())
+                            connections.Add(switchResult.HeadItem.To(casesRsults.First().HeadItem, $"Yes{i}", "InputLeft"));
                         i++;
                     }
                     linkResults(switchResult.Results, connections, cancellation);
@@ -318,10 +326,13 @@ namespace PowerShellCnv.Business.Sherpa
                                     connections.Add(item.To(stop, "No", FixInConnector(in stop, "InputLeft")));
                                 break;
                             }
-                        case SwitchConvertResult:
+                        case SwitchConvertResult switchRes:
                             {
                                 if (!connections.Any(c => c.SourceID == item.ID && c.SourceConnectorName == "Default"))
                                     connections.Add(item.To(stop, "Default", "Input"));
+                                for (int i = 1; i <= switchRes.AllCasesKeys.Count(); i++)
+                                    if (!connections.Any(c => c.SourceID == item.ID && c.SourceConnectorName == $"Yes{i}"))
+                                        connections.Add(item.To(stop, $"Yes{i}", "Input"));
                                 break;
                             }
                         case WhileConvertResult:
@@ -507,9 +518,9 @@ namespace PowerShellCnv.Business.Sherpa
             if (ownerRes is TryCatchConvertResult ownerTryCatchRes)
             {
                 if (ownerTryCatchRes.Catch.Contains(convertRes))
-                    return ownerTryCatchRes.Catch.ToList();
+                    return (List<RuleConvertResult>)ownerTryCatchRes.Catch;
                 if (ownerTryCatchRes.Finally.Contains(convertRes))
-                    return ownerTryCatchRes.Finally.ToList();
+                    return (List<RuleConvertResult>)ownerTryCatchRes.Finally;
             }
             return null;
         }
@@ -722,6 +733,8 @@ namespace PowerShellCnv.Business.Sherpa
             if (convertResult is DoWhileConvertResult doWhileResult)
             {
                 DesignerItem doWhileItem = doWhileResult.HeadItem;
+                var designerItemsBefore = sherpaPage.DesignerItems.ToList();
+                var connectionsBefore = sherpaPage.Connections.ToList();
                 try
                 {
                     var lastIterationItems = GetContainerLastItems(doWhileResult);
@@ -766,6 +779,11 @@ namespace PowerShellCnv.Business.Sherpa
                 }catch(Exception e)
                 {
                     logger.Add(MsgCategoryEm.LinkingCritical, $"Exception for DoWhile:" + Environment.NewLine + $"  {e}" + Environment.NewLine, "");
+                    var designerItems = ProcessData.ClassFriendToLinker.get_DesignerItems(in sherpaPage);
+                    designerItems.Clear();
+                    designerItemsBefore.ForEach(designerItems.Add);
+                    ProcessData.ClassFriendToLinker.get_Connections(in sherpaPage).Clear();
+                    ProcessData.ClassFriendToLinker.get_Connections(in sherpaPage).AddRange(connectionsBefore);
                     //If exception  on the more complex case, then we should not change it at all.
                     //This case is unsafe for linking 
                     doWhileItem.Content.DisplayName = $"Error({e.Message}) at DoWhile converting, so 'While'(but should DoWhile!) cycle used instead of DoWhile.";
@@ -800,6 +818,8 @@ namespace PowerShellCnv.Business.Sherpa
                     var caseResults = switchResult[caseKey];
                     if (caseResults.Count() > 0)
                         AddContainerLastItems(lastItems, caseResults.Last());
+                    else
+                        lastItems.Add(switchResult);
                 }
             }
             if (lastItems.Count() == 0)

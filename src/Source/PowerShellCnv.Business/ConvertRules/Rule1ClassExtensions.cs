@@ -38,13 +38,13 @@ internal abstract class ClassNodeRule<T> : ClassRuleBase
     /// The high-performance Regex instance for matching Excel workbook open statements. The variable name is captured in the <c>varName</c> group.
     /// </remarks>
     private static readonly Regex OpenWbRegex
-        = new(@"^\$(?<varName>[_a-zA-Z][_a-zA-Z0-9]+)\.Workbooks\.Open\(", RegexOptions.Compiled);
+        = new(@"^\$(?<varName>[_a-zA-Z][_a-zA-Z0-9]*)\.Workbooks\.Open\(", RegexOptions.Compiled);
 
     /// <remarks>
     /// The high-performance Regex instance for matching Word document open statements. The variable name is captured in the <c>varName</c> group.
     /// </remarks>
     private static readonly Regex OpenDocRegex
-        = new(@"^\$(?<varName>[_a-zA-Z][_a-zA-Z0-9]+)\.Documents\.Open\(", RegexOptions.Compiled);
+        = new(@"^\$(?<varName>[_a-zA-Z][_a-zA-Z0-9]*)\.Documents\.Open\(", RegexOptions.Compiled);
 
     /// <remarks>
     /// The high-performance Regex instance for matching first func name. The function name is captured in the <c>fName</c> group.
@@ -644,6 +644,8 @@ internal abstract class ClassNodeRule<T> : ClassRuleBase
             var match = OpenWbRegex.Match(currentAssignment.Right.OriginalSource);
             var excelVarName = match.Groups["varName"].Value;
             var excelVar = context.FindVarible(excelVarName);
+            if (excelVar?.VarInfo?.TypeName != VarInfo.ExcelApplicationType)
+                return false;
 
             // Create excel document variable and instance
             varInfo = excelVar.VarInfo;
@@ -677,6 +679,8 @@ internal abstract class ClassNodeRule<T> : ClassRuleBase
             var match = OpenDocRegex.Match(currentAssignment.Right.OriginalSource);
             var wordVarName = match.Groups["varName"].Value;
             var wordVar = context.FindVarible(wordVarName);
+            if (wordVar?.VarInfo?.TypeName != VarInfo.WordApplicationType)
+                return false;
 
             // Create word document variable and instance
             varInfo = wordVar.VarInfo;
@@ -867,8 +871,8 @@ internal abstract class ClassNodeRule<T> : ClassRuleBase
                             DesignerItem saveWordDocumentItem = DesignerItem.Create(context.BlocksPalette, "SaveWordDocument");
                             saveWordDocumentItem.Content.Properties["WordInstance"].Value = "$null";
                             saveWordDocumentItem.Content.Properties["WordDocumentInstance"].Value = $"${varible.Name}";
-                            var arg1 = (ConvertExpressionAst)argMember1.Arguments.First();
-                            saveWordDocumentItem.Content.Properties["Path"].Value = arg1.Child.Extent.Text;
+                            var arg1 = argMember1.Arguments.First();
+                            saveWordDocumentItem.Content.Properties["Path"].Value = ((arg1 as ConvertExpressionAst)?.Child ?? arg1).Extent.Text;
 
                             pushItemResult(saveWordDocumentItem, sequenceResult, context, pushAccumulatorAction, node);
                             return true;
