@@ -41,7 +41,7 @@ namespace PowerShellCnv.Business
             return sherpaVarible;
         }
 
-        internal bool IsVaribleExists(string varName) => SherpaVaribles.Any(v => string.Compare(v.Name, varName, true) == 0);
+        internal bool IsVaribleExists(string varName) => FindVarible(varName) != null;
 
         internal Varible? FindVarible(string varName) => SherpaVaribles.FirstOrDefault(v => string.Compare(v.Name, varName, true) == 0);
 
