@@ -43,11 +43,11 @@ namespace PowerShellCnv.Business.Models
 			{ AllArguments = getArguments(in item, derivedItem, true).ToList() };
 		}
 
-		private void normalizeSelectorArguments(ref (DesignerItem item, ChatGPTFunction @this) a)
+		private void normalizeSelectorArguments(in DesignerItem item)
 		{
 			foreach (var argument in AllArguments.Where(static argument => argument.Type == SherpaCoreBase.Models.PropertyTypeEm.Selector))
 			{
-				var property = a.item.Content.Properties[argument.PropertyName];
+				var property = item.Content.Properties[argument.PropertyName];
 				property.Value = ClassSelectorNormalization.Normalize(property.Value);
 			}
 		}
@@ -55,19 +55,19 @@ namespace PowerShellCnv.Business.Models
 		public DesignerItem CreateItem(in CommandAst command, in ClassConvertContext context, in Guid? id = null)
 		{
 			ExpressionAst callArg;
-			(DesignerItem item, ChatGPTFunction @this) a = (DesignerItem.Create(context.BlocksPalette, InternalName, in id), this);
+			DesignerItem item = DesignerItem.Create(context.BlocksPalette, InternalName, in id);
 			try
 			{
 				if (command.CommandElements.Count > 1 && command.CommandElements[1] is CommandParameterAst)
 				{
 					var callArgs = command.CommandElements.Skip(1).ToList();
 					if (callArgs.Count % 2 != 0)
-						return CreateItem_ErrorConverting(a.item, context, FuncName);
+						return CreateItem_ErrorConverting(item, context, FuncName);
 					for (int i = 0; i < callArgs.Count; i += 2)
 					{
 						if (!(callArgs[i] is CommandParameterAst parameter) ||
-							!((callArg = callArgs[i + 1] as ExpressionAst) is not null))
-							return CreateItem_ErrorConverting(a.item, context, FuncName);
+							(callArg = callArgs[i + 1] as ExpressionAst) is null)
+							return CreateItem_ErrorConverting(item, context, FuncName);
 						var argument = AllArguments.FirstOrDefault(a
 							=> a.FuncArgName.IgnoreCaseEquals(parameter.ParameterName)
 							|| a.PropertyName.IgnoreCaseEquals(parameter.ParameterName)
@@ -80,11 +80,11 @@ namespace PowerShellCnv.Business.Models
 							continue;
 						}
 						if (callArg is ParenExpressionAst parenExpr &&
-							parenExpr.Pipeline is PipelineAst pipeAst1 &&
-							pipeAst1.PipelineElements.Count == 1 &&
-							pipeAst1.PipelineElements[0] is CommandExpressionAst commandAst0)
+							parenExpr.Pipeline is PipelineAst pipeAst &&
+							pipeAst.PipelineElements.Count == 1 &&
+							pipeAst.PipelineElements[0] is CommandExpressionAst commandAst)
 						{
-							callArg = commandAst0.Expression;
+							callArg = commandAst.Expression;
 						}
 						var callArgValue = getCallArgValue(callArg);
 						if (argument.Type is SherpaCoreBase.Models.PropertyTypeEm.ArrayOfString or SherpaCoreBase.Models.PropertyTypeEm.ArrayOfIntegersString)
@@ -99,11 +99,11 @@ namespace PowerShellCnv.Business.Models
 							callArgValue = stringExpression.Value;
 						}
 						callArgValue = fail_if_bool_argument_is_not_literal(argument.Type, callArgValue, argument.FuncArgName);
-						a.item.Content.Properties[argument.PropertyName].Value = callArgValue;
-						setManLoopProps(in a.item, in argument, in callArgValue);
+						item.Content.Properties[argument.PropertyName].Value = callArgValue;
+						setManLoopProps(in item, in argument, in callArgValue);
 					}
-					a.@this.normalizeSelectorArguments(ref a);
-					return a.item;
+					normalizeSelectorArguments(in item);
+					return item;
 				}
 				else if (command.CommandElements.Count > 1)
 				{
@@ -115,8 +115,7 @@ namespace PowerShellCnv.Business.Models
 						var arrayExpr = (pipeline.PipelineElements.First() as CommandExpressionAst)?.Expression ?? pipeExpr;
 						if (arrayExpr is ArrayLiteralAst arrayLiteral)
 						{
-							var argumnts = this.Arguments;
-							CreateItem_ProcessArrLiter(in argumnts, in a.item, in arrayLiteral, in context);
+							CreateItem_ProcessArrLiter(Arguments, in item, in arrayLiteral, in context);
 						}
 						else if (arrayExpr is ExpressionAst expressionAst)
 						{
@@ -132,18 +131,18 @@ namespace PowerShellCnv.Business.Models
 										"In " + command.Extent.Text + " expected 2 arguments");
 								if (arrayExpr is ConvertExpressionAst convert)
 								{
-									a.item.Content.Properties[Arguments.First().PropertyName].Value =
+									item.Content.Properties[Arguments.First().PropertyName].Value =
 										convert.Child.Extent.Text;
 								}
 								else
 								{
-									a.item.Content.Properties[Arguments.First().PropertyName].Value =
+									item.Content.Properties[Arguments.First().PropertyName].Value =
 										expressionAst.Extent.Text;
 								}
 							}
 							else
 							{
-								return CreateItem_ErrorConverting(a.item, context, FuncName);
+								return CreateItem_ErrorConverting(item, context, FuncName);
 							}
 						}
 					}
@@ -153,8 +152,7 @@ namespace PowerShellCnv.Business.Models
 						if (callArgsWithoutFuncName.Count == 1 &&
 							callArgsWithoutFuncName.First() is ArrayLiteralAst arrayLiteral)
 						{
-							var argumnts = this.Arguments;
-							CreateItem_ProcessArrLiter(in argumnts, in a.item, in arrayLiteral, in context);
+							CreateItem_ProcessArrLiter(Arguments, in item, in arrayLiteral, in context);
 						}
 						else if (callArgsWithoutFuncName.Count() > Arguments.Count() &&
 								 callArgsWithoutFuncName.Count() % 2 == 0 && callArgsWithoutFuncName.First() is CommandParameterAst)
@@ -166,10 +164,10 @@ namespace PowerShellCnv.Business.Models
 								var j1 = argNames.FindIndex(a => a.ParameterName.IgnoreCaseEquals(arg.FuncArgName));
 								if (j1 < 0)
 								{
-									j1 = function_thatFindIndexArgNameByRex(arg, argNames, context, ref a);
+									j1 = findIndexArgNameByRex(arg, argNames, context);
 									if (j1 < 0)
 									{
-										j1 = function_thatFindIndexArgNameByCommandName(arg, argNames, context, ref a);
+										j1 = findIndexArgNameByTypeName(arg, argNames, context);
 										if (j1 < 0)
 										{
 											context.Logger.Add(
@@ -181,7 +179,7 @@ namespace PowerShellCnv.Business.Models
 								}
 								var j2 = 2 * j1;
 								if (j2 + 1 >= callArgsWithoutFuncName.Count())
-									return CreateItem_ErrorConverting(a.item, context, FuncName);
+									return CreateItem_ErrorConverting(item, context, FuncName);
 								callArg = (ExpressionAst) callArgsWithoutFuncName[j2 + 1];
 								if (callArg is ParenExpressionAst parenExpr &&
 								    parenExpr.Pipeline is PipelineAst pipeAst &&
@@ -193,9 +191,9 @@ namespace PowerShellCnv.Business.Models
 									callArg = convExpr.Child;
 								}
 								var callArgValue = getCallArgValue(callArg);
-								a.item.Content.Properties[arg.PropertyName].Value =
+								item.Content.Properties[arg.PropertyName].Value =
 									fail_if_bool_argument_is_not_literal(arg.Type, callArgValue, arg.FuncArgName);
-								setManLoopProps(in a.item, in arg, in callArgValue);
+								setManLoopProps(in item, in arg, in callArgValue);
 							}
 							if (callArgsWithoutFuncName.Count() > 2 * Arguments.Count())
 								{
@@ -219,12 +217,12 @@ namespace PowerShellCnv.Business.Models
 								{
 									callArg = convExpr.Child;
 									if (!arg.IsOut)
-										return CreateItem_ErrorConverting(a.item, context, FuncName);
+										return CreateItem_ErrorConverting(item, context, FuncName);
 								}
 								var callArgValue = getCallArgValue(callArg);
-								a.item.Content.Properties[arg.PropertyName].Value =
+								item.Content.Properties[arg.PropertyName].Value =
 									fail_if_bool_argument_is_not_literal(arg.Type, callArgValue, arg.FuncArgName);
-								setManLoopProps(in a.item, in arg, in callArgValue);
+								setManLoopProps(in item, in arg, in callArgValue);
 							}
 							if (callArgsWithoutFuncName.Count() > Arguments.Count())
 								context.Logger.Add(
@@ -233,7 +231,7 @@ namespace PowerShellCnv.Business.Models
 						}
 						else
 						{
-							return CreateItem_ErrorConverting(a.item, context, FuncName);
+							return CreateItem_ErrorConverting(item, context, FuncName);
 						}
 					}
 				}
@@ -241,18 +239,18 @@ namespace PowerShellCnv.Business.Models
 				{
 					// this just blocks without arguments
 				}
-				a.@this.normalizeSelectorArguments(ref a);
+				normalizeSelectorArguments(in item);
 			}
 			catch (Exception exc)
 			{
 				context.Logger.Add(
 					MsgCategoryEm.ConvertingCritical,
 					$"'{nameof(CreateItem)}' exception for '{InternalName}' block: {exc.Message}");
-				a.item = DesignerItem.Create(context.BlocksPalette, "ToDoBlock", in id);
-				a.item.Content.DisplayName = "Was Exception at creating the '" + InternalName + "' Block.";
+				item = DesignerItem.Create(context.BlocksPalette, "ToDoBlock", in id);
+				item.Content.DisplayName = "Was Exception at creating the '" + InternalName + "' Block.";
 			}
 
-			return a.item;
+			return item;
 		}
 
 		internal static string fail_if_bool_argument_is_not_literal(SherpaCoreBase.Models.PropertyTypeEm type, string value, string parameter)
@@ -312,7 +310,7 @@ namespace PowerShellCnv.Business.Models
 			for (int j = 0; j < argumentsCount; j++)
 			{
 				GptFuncArgument arg = arguments.ElementAt(j);
-				ExpressionAst callArg = (ExpressionAst)arrayLiteral.Elements[j];
+				ExpressionAst callArg = arrayLiteral.Elements[j];
 				var callArgValue = getCallArgValue(callArg);
 				if (arg.Type is SherpaCoreBase.Models.PropertyTypeEm.ArrayOfString or SherpaCoreBase.Models.PropertyTypeEm.ArrayOfIntegersString)
 				{
@@ -364,7 +362,7 @@ namespace PowerShellCnv.Business.Models
 			return item;
 		}
 
-		private int function_thatFindIndexArgNameByRex(in GptFuncArgument arg, in List<CommandParameterAst> argsNames, in ClassConvertContext context, ref (DesignerItem, ChatGPTFunction) a)
+		private int findIndexArgNameByRex(in GptFuncArgument arg, in List<CommandParameterAst> argsNames, in ClassConvertContext context)
 		{
 			if (arg.FuncArgGptRx == null) return -1;
 			var regex = arg.FuncArgGptRx;
@@ -373,11 +371,11 @@ namespace PowerShellCnv.Business.Models
 			{
 				context.Logger.Add(
 					MsgCategoryEm.ConvertingWarrning,
-					$"'{nameof(CreateItem)}' warrning for '{base.InternalName}' block: ambiguous regex (by '{regex}') searching of the '{arg.FuncArgName}' argument.");
+					$"'{nameof(CreateItem)}' warrning for '{InternalName}' block: ambiguous regex (by '{regex}') searching of the '{arg.FuncArgName}' argument.");
 			}
 			return j1s.Count() >= 1 ? j1s.First() : -1;
 		}
-		private int function_thatFindIndexArgNameByCommandName(in GptFuncArgument arg, in List<CommandParameterAst> argsNames, in ClassConvertContext context, ref (DesignerItem, ChatGPTFunction) a)
+		private int findIndexArgNameByTypeName(in GptFuncArgument arg, in List<CommandParameterAst> argsNames, in ClassConvertContext context)
 		{
 			var argNameByType = arg.ValueType.ToString();
 			var j1s = argsNames.FindAllIndexes(c => c.ParameterName.IgnoreCaseEquals(argNameByType));
@@ -385,7 +383,7 @@ namespace PowerShellCnv.Business.Models
 			{
 				context.Logger.Add(
 					MsgCategoryEm.ConvertingWarrning,
-					$"'{nameof(CreateItem)}' warrning for '{base.InternalName}' block: ambiguous type-namе (by '{argNameByType}') searching of the '{arg.FuncArgName}' argument.");
+					$"'{nameof(CreateItem)}' warrning for '{InternalName}' block: ambiguous type-namе (by '{argNameByType}') searching of the '{arg.FuncArgName}' argument.");
 			}
 			return j1s.Count() >= 1 ? j1s.First() : -1;
 		}
