@@ -12,20 +12,20 @@ namespace PowerShellCnv.Business
         private readonly IList<Varible> _SherpaVaribles = [];
         internal IEnumerable<Varible> SherpaVaribles => _SherpaVaribles;
 
-        internal void DeclareVariable(string name, Type type, string sherpaType, bool isGlobal, bool hasInitialValue = default, object? initialValue = null)
+        internal void DeclareVariable(string name, Type type, string sherpaType, bool isGlobal, bool hasInitialValue = false, object? initialValue = null)
         {
             var alreadyVar = FindVarible(name);
             var value = hasInitialValue ? initialValue : alreadyVar?.Type == type ? alreadyVar.Value : type == typeof(string) ? "" : type == typeof(object) ? null : Activator.CreateInstance(type);
 
 
-            var var = new Varible(name, type, value, isGlobal, null, sherpaType);
+            var varible = new Varible(name, type, value, isGlobal, null, sherpaType);
             if (alreadyVar == null)
             {
-                _SherpaVaribles.Add(var);
+                _SherpaVaribles.Add(varible);
             }
             else
             {
-                _SherpaVaribles[_SherpaVaribles.IndexOf(alreadyVar)] = var;
+                _SherpaVaribles[_SherpaVaribles.IndexOf(alreadyVar)] = varible;
             }
         }
 

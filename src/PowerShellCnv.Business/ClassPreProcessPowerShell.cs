@@ -116,7 +116,7 @@ namespace PowerShellCnv.Business
             }
 
             Node? node = powerShellSyntaxTreeVisitor.Visit(in line, _ =>  { });
-            CommandAst? commandAst2 =
+            CommandAst? funcCommandAst =
                 (node?.Ast is ScriptBlockAst { EndBlock.Statements.Count: 1 } scriptBlockAst)
                 && scriptBlockAst.EndBlock.Statements.First() is PipelineAst { PipelineElements.Count: 1 } pipelineAst
                 && pipelineAst.PipelineElements.First() is CommandAst { CommandElements.Count: > 0 } commandAst
@@ -124,11 +124,11 @@ namespace PowerShellCnv.Business
                         && funcName == func.FuncName
                     ? commandAst
                     : null;
-            if (commandAst2 == null)
+            if (funcCommandAst == null)
             {
                 return null;
             }
-            var commandElements = commandAst2.CommandElements.Skip(1).ToList();
+            var commandElements = funcCommandAst.CommandElements.Skip(1).ToList();
             if (commandElements.Count() == 0)
             {
                 return new ChatGPTFuncCall(func, funcIndex, false, new (string?, string)[]{});
@@ -136,11 +136,11 @@ namespace PowerShellCnv.Business
             else if (commandElements.Count() == 1
                 && commandElements.First() is ParenExpressionAst { Pipeline: PipelineAst { PipelineElements.Count: 1 } parenExprPipeline }
                     && parenExprPipeline.PipelineElements.First() is CommandExpressionAst commandExprAst
-                    && commandExprAst.Expression is ArrayLiteralAst ala2)
+                    && commandExprAst.Expression is ArrayLiteralAst arrayLiteral)
             {
                 return new ChatGPTFuncCall(
                     func, funcIndex, false,
-                    ala2.Elements.Select(e => (nameOrNull: (string?)null, text: e.Extent.Text)).ToList());
+                    arrayLiteral.Elements.Select(e => (nameOrNull: (string?)null, text: e.Extent.Text)).ToList());
             }
             else if (commandElements.Count() % 2 == 0 
                 && commandElements.First()
@@ -192,8 +192,8 @@ namespace PowerShellCnv.Business
                 logger,
                 MsgCategoryEm.PreProcessingWarrning);
 
-            Node? node = powerShellSyntaxTreeVisitor.Visit(ref rhs, msg => addMessageToLog.Add(msg));
-            CommandAst? commandAst2 =
+            Node? node = powerShellSyntaxTreeVisitor.Visit(in rhs, msg => addMessageToLog.Add(msg));
+            CommandAst? funcCommandAst =
                 (node?.Ast is ScriptBlockAst { EndBlock.Statements.Count: 1 } scriptBlockAst)
                 && scriptBlockAst.EndBlock.Statements.First() is PipelineAst { PipelineElements.Count: 1 } pipelineAst
                 && pipelineAst.PipelineElements.First() is CommandAst { CommandElements.Count: > 0 } commandAst
@@ -201,14 +201,14 @@ namespace PowerShellCnv.Business
                         && funcName == func.FuncName
                     ? commandAst
                     : null;
-            if (commandAst2 == null)
+            if (funcCommandAst == null)
             {
                 rhs = AssignToFunc(line, rhs, varAssignToFuncMatch, func, logger);
             }
             else
             {
-                var commandElements = commandAst2.CommandElements.Skip(1).ToList();
-                string tail = rhs.Substring(commandAst2.Extent.EndOffset);
+                var commandElements = funcCommandAst.CommandElements.Skip(1).ToList();
+                string tail = rhs.Substring(funcCommandAst.Extent.EndOffset);
                 var gptFuncArguments = func.Arguments.Where(a => a.IsOut);
                 if (commandElements.Count() == 0)
                 {
@@ -224,20 +224,19 @@ namespace PowerShellCnv.Business
                 else if (commandElements.Count() == 1
                     && commandElements.First() is ParenExpressionAst { Pipeline: PipelineAst { PipelineElements.Count: 1 } parenExprPipeline }
                         && parenExprPipeline.PipelineElements.First() is CommandExpressionAst commandExprAst
-                        && commandExprAst.Expression is ArrayLiteralAst ala)
+                        && commandExprAst.Expression is ArrayLiteralAst arrayLiteral)
                 {
                     if (gptFuncArguments.Count() == 1)
                     {
-                        if (ala.Elements.Count == func.Arguments.Count())
+                        if (arrayLiteral.Elements.Count == func.Arguments.Count())
                         {
-                            rhs = ClassPreProcessPowerShell.AddResultAssignment(rhs, varAssignToFuncMatch, func);
+                            rhs = AddResultAssignment(rhs, varAssignToFuncMatch, func);
                         }
-                        else if (ala.Elements.Count == func.Arguments.Count() - 1)
+                        else if (arrayLiteral.Elements.Count == func.Arguments.Count() - 1)
                         {
-                            var argValues = ala.Elements.Select(e => e.Extent.Text).ToList();
-                            var funcArgument = func.Arguments;
+                            var argValues = arrayLiteral.Elements.Select(e => e.Extent.Text).ToList();
                             argValues.Insert(
-                                funcArgument.FindIndex(a => a.IsOut),
+                                func.Arguments.FindIndex(a => a.IsOut),
                                 $"[ref] ${varName}");
                             rhs = $"{func.FuncName}({string.Join(", ", argValues)}){tail}";
                         }
@@ -257,7 +256,7 @@ namespace PowerShellCnv.Business
                 {
                     if (gptFuncArguments.Count() == 1)
                     {
-                        rhs = rhs.Insert(commandAst2.Extent.EndOffset, $" -{gptFuncArguments.First().FuncArgName} ([ref]${varName})");
+                        rhs = rhs.Insert(funcCommandAst.Extent.EndOffset, $" -{gptFuncArguments.First().FuncArgName} ([ref]${varName})");
                     }
                     else
                     {
@@ -313,25 +312,25 @@ namespace PowerShellCnv.Business
             foreach (var (name, text) in funcCall.args)
             {
                 int index = text.IndexOf("[ref]");
-                string text2 = index >= 0 ? text.Substring(index + "[ref]".Length) : text;
-                if (WordRegex.Match(text2).Success
-                    && text2.Length > 0 && !char.IsDigit(text2.First()))
+                string argText = index >= 0 ? text.Substring(index + "[ref]".Length) : text;
+                if (WordRegex.Match(argText).Success
+                    && argText.Length > 0 && !char.IsDigit(argText.First()))
                 {
-                    text2 = $"${text2}";
+                    argText = $"${argText}";
                     wereVariablesFixed = true;
                 }
 
                 if (index >= 0)
                 {
-                    text2 = text.Substring(0, index) + text2;
+                    argText = text.Substring(0, index) + argText;
                 }
 
                 if (funcCall.isArgsNamed)
                 {
-                    text2 = $"-{name} {text2}";
+                    argText = $"-{name} {argText}";
                 }
 
-                argValues.Add(text2);
+                argValues.Add(argText);
             }
 
             if (!wereVariablesFixed)
@@ -370,7 +369,7 @@ namespace PowerShellCnv.Business
                 return line;
             }
 
-            List<string> argValues2 = new();
+            List<string> fixedArgValues = new();
             bool wereVariablesFixed = false;
             foreach (string argValue in argValues)
             {
@@ -396,20 +395,20 @@ namespace PowerShellCnv.Business
                     text = argValue.Substring(0, index) + text;
                 }
 
-                argValues2.Add(text);
+                fixedArgValues.Add(text);
             }
 
             if (!wereVariablesFixed)
             {
                 return line;
             }
-            return $"{func.FuncName}({string.Join(", ", argValues2)})";
+            return $"{func.FuncName}({string.Join(", ", fixedArgValues)})";
         }
 
         private static string RewriteArgumentTypes(string source)
         {
             Parser.ParseInput(source, out Token[] tokens, out ParseError[] _);
-            var variables = tokens.Where(
+            var stringAndCommentTokens = tokens.Where(
                                       token => token.Kind == TokenKind.StringLiteral ||
                                                token.Kind == TokenKind.StringExpandable ||
                                                token.Kind == TokenKind.HereStringLiteral ||
@@ -418,7 +417,7 @@ namespace PowerShellCnv.Business
                 .ToList();
             StringBuilder output = new StringBuilder();
             int position = 0;
-            foreach (Token item in variables)
+            foreach (Token item in stringAndCommentTokens)
             {
                 int start = item.Extent.StartOffset;
                 int end = item.Extent.EndOffset;
@@ -451,15 +450,15 @@ namespace PowerShellCnv.Business
 
         internal static string RemoveArgumentTypes(string value)
         {
-            string argType = value.Replace("[List of Objects]", "");
+            string result = value.Replace("[List of Objects]", "");
 
-            argType = argType.ReplaceGroup(OrInTypeRegex, "type", g => g.Replace(" ", "_"));
+            result = result.ReplaceGroup(OrInTypeRegex, "type", g => g.Replace(" ", "_"));
 
-            argType = argType.ReplaceGroups(
+            result = result.ReplaceGroups(
                 ArgTypeRegex,
                 ("type", g => ""),
                 ("tail", g => g));
-            return argType;
+            return result;
         }
 
         public static string PreProcess(
@@ -506,11 +505,11 @@ namespace PowerShellCnv.Business
                 if (funcIndex >= 0)
                 {
                     string prefix;
-                    if (funcIndex > 0 && line2[funcIndex - 1] == '[' && ClassPreProcessPowerShell.FuncInvokeRegex.IsMatch(line2.Substring(funcIndex - 1)))
+                    if (funcIndex > 0 && line2[funcIndex - 1] == '[' && FuncInvokeRegex.IsMatch(line2.Substring(funcIndex - 1)))
                     {
                         prefix = line2.Substring(0, funcIndex - 1);
                         line2 = line2.Substring(funcIndex - 1);
-                        line2 = ClassPreProcessPowerShell.FuncInvokeRegex.Replace(line2, @"${func}");
+                        line2 = FuncInvokeRegex.Replace(line2, @"${func}");
                     }
                     else
                     {
@@ -522,7 +521,7 @@ namespace PowerShellCnv.Business
 
                     line2 = AddDollarToArgsIfAbsent_old(line2, chatGPTFunctionPalette);
 
-                    line2 = ClassPreProcessPowerShell.EndBraketsRegex.Replace(line2, "");
+                    line2 = EndBraketsRegex.Replace(line2, "");
 
                     line2 = $"{prefix}{line2}";
 

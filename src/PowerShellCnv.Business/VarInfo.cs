@@ -92,10 +92,10 @@ namespace PowerShellCnv.Business
 
                     var runtimeType = constantEx.StaticType;
 
-                    var classInitConstant = new InitConstantParam(varValueFromConstantExpression(in constantEx));
+                    var initConstantParam = new InitConstantParam(varValueFromConstantExpression(in constantEx));
 
                     return (
-                        new VarInfo(isGlobal, varName, runtimeType, classInitConstant),
+                        new VarInfo(isGlobal, varName, runtimeType, initConstantParam),
                         IsAlreadyDefined: false);
                 }
 
@@ -115,10 +115,10 @@ namespace PowerShellCnv.Business
 
                     var initConstant = runtimeType == typeof(object) ? null : DiagramProperty.Types.GetDefaultValue(ref runtimeType);
 
-                    var classInitConstant = new InitConstantParam(initConstant);
+                    var initConstantParam = new InitConstantParam(initConstant);
 
                     return (
-                        new VarInfo(isGlobal, varName, runtimeType, classInitConstant),
+                        new VarInfo(isGlobal, varName, runtimeType, initConstantParam),
                         IsAlreadyDefined: false);
                 }
 
@@ -142,8 +142,8 @@ namespace PowerShellCnv.Business
                                 if ((originalSourceInvocation?.Arguments.Arguments.Count() ?? 0) == 1 &&
                                     assignment.Right.OriginalSource.StartsWith($"${xlWorkbookIdentifier.Name}.Worksheets.Item("))
                                 {
-                                    var sheetIndexExp = originalSourceInvocation.Arguments.Arguments.First().OriginalSource; ;
-                                    var excelReferenceInfoClass = new ExcelWorksheetInfoParam(xlWorkbookIdentifier.Name, sheetIndexExp);
+                                    var sheetIndexExp = originalSourceInvocation.Arguments.Arguments.First().OriginalSource;
+                                    var worksheetInfoParam = new ExcelWorksheetInfoParam(xlWorkbookIdentifier.Name, sheetIndexExp);
 
                                     return (
                                         new VarInfo(
@@ -151,7 +151,7 @@ namespace PowerShellCnv.Business
                                             varName,
                                             typeName: ExcelWorksheetType,
                                             isComObject: false,
-                                            param: excelReferenceInfoClass),
+                                            param: worksheetInfoParam),
                                         IsAlreadyDefined: false);
                                 }
                             }
@@ -323,7 +323,7 @@ namespace PowerShellCnv.Business
 
             if ( varible == null )
             {
-                var values =
+                var value =
                     this.Value ??
                     this.Param switch
                     {
@@ -332,7 +332,7 @@ namespace PowerShellCnv.Business
                     };
 
                 varible =
-                    context.AddVarible(Name, Type, values,
+                    context.AddVarible(Name, Type, value,
                         varInfo: IsSimpleCase && this.Value == null ? null : this, // IsSimpleCaseは、ConsoleOutTextが出力されない場合もtrueの場合があるため。
                         IsGlobal);
             }

@@ -14,7 +14,6 @@ public partial class ClassChatGPTFunctionPalette
     private readonly Lazy<IReadOnlyDictionary<string, ChatGPTFunction>> _FunctionsDic;
     public ClassChatGPTFunctionPalette(ClassBlocksPalette blocksPalette)
     {
-        _FunctionsDic = null!;
         _FunctionsDic = new(() => InitDic(blocksPalette));
     }
     public IReadOnlyDictionary<string, ChatGPTFunction> FunctionsDic => _FunctionsDic.Value;

@@ -23,7 +23,6 @@ public class ClassLogger : ILogger
         }
     }
     public void Clear() => _Messages.Clear();
-    void ILogger.Add(in MsgCategoryEm category, in string message, in string tag = "") => Add(category, message, tag);
     public string ToText()
     {
         var sb = new StringBuilder();
