@@ -47,24 +47,21 @@ internal class ClassAssignmentRule : ClassNodeRule<Assignment>
 {
     protected override RuleConvertResult _convert(in Assignment node, in ClassConvertContext context)
     {
-        Node node2 = node;
-        return convertAssignmentsAndExpressions(in node2, in context);
+        return convertAssignmentsAndExpressions(node, context);
     }
 }
 internal class ClassBreakRule : ClassNodeRule<Break>
 {
     protected override RuleConvertResult _convert(in Break node, in ClassConvertContext context)
     {
-        var result = new BreakConvertResult { HeadItem = SherpaCore.Models.DesignerItem.CreateBlank(), };
-        return result;
+        return new BreakConvertResult { HeadItem = SherpaCore.Models.DesignerItem.CreateBlank(), };
     }
 }
 internal class ClassContinueRule : ClassNodeRule<Continue>
 {
     protected override RuleConvertResult _convert(in Continue node, in ClassConvertContext context)
     {
-        var result = new ContinueConvertResult { HeadItem = SherpaCore.Models.DesignerItem.CreateBlank(), };
-        return result;
+        return new ContinueConvertResult { HeadItem = SherpaCore.Models.DesignerItem.CreateBlank(), };
     }
 }
 /// <summary>
@@ -74,8 +71,7 @@ internal abstract class ClassInvocationRuleBase<T> : ClassNodeRule<T> where T : 
 {
     protected override RuleConvertResult _convert(in T node, in ClassConvertContext context)
     {
-        Node node1 = node;
-        return convertAssignmentsAndExpressions(in node1, in context);
+        return convertAssignmentsAndExpressions(node, context);
     }
 }
 internal class ClassInvocationRule : ClassInvocationRuleBase<Invocation> { }
@@ -196,14 +192,13 @@ internal class ClassVariableDeclarationRule : ClassNodeRule<VariableDeclaration>
                 return (typeof(object), "Object");
 
             default:
-                var pSTypeName = new System.Management.Automation.PSTypeName(name);
-                var parser = pSTypeName.Type;
-                switch (parser)
+                var resolvedType = new System.Management.Automation.PSTypeName(name).Type;
+                switch (resolvedType)
                 {
                     case { IsArray: true }:
-                    case not null when typeof(System.Collections.IList).IsAssignableFrom(parser):
+                    case not null when typeof(System.Collections.IList).IsAssignableFrom(resolvedType):
                         return (typeof(System.Collections.ArrayList), "List");
-                    case not null when typeof(System.Collections.IDictionary).IsAssignableFrom(parser):
+                    case not null when typeof(System.Collections.IDictionary).IsAssignableFrom(resolvedType):
                         return (typeof(Dictionary<object, object>), "Dictionary");
                     default:
                         break;
@@ -345,8 +340,7 @@ internal class ClassVariableDeclarationRule : ClassNodeRule<VariableDeclaration>
                 expression = assignment.Right.Extent.Text;
             item.Content.Properties[BlockPropertyNameSm.Expression1].Value = expression ?? "$null";
 
-            Node node2 = node;
-            setDisplayName(in node2, in item, in context);
+            setDisplayName(node, item, context);
 
             sequence.AddResult(new() { HeadItem = item, });
         }

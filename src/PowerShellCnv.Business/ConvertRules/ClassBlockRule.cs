@@ -26,18 +26,18 @@ class ClassBlockRule : ClassNodeRule<Block>
             }
             else
             {
-                foreach (Node cloNode in sectionNodes)
+                foreach (Node statement in sectionNodes)
                 {
                     // クラスメソッドの場合、ブロックノードとFunctionノードで二回処理されるので
                     // 本来のバグ対策として関数名をチェックしてスルーする。
-                    if (cloNode is MethodDeclaration methodDeclaration &&
+                    if (statement is MethodDeclaration methodDeclaration &&
                         context.ChatGPTFunctionPalette.FunctionsDic.ContainsKey(methodDeclaration.Name))
                     {
                         // スルー
                     }
                     else
                     {
-                        var result = _convertNode(cloNode, in context);
+                        var result = _convertNode(statement, in context);
                         sequenceResult.AddResult(in result);
                     }
                 }

@@ -15,13 +15,13 @@ class ClassIfRule : ClassNodeRule<IfStatement>
         ifResult.HeadItem.Content.Properties["Condition"].Value = convertCondition(node.Condition.OriginalSource);
 
         // IFに続くコメントをパース
-        var firstName = context.SourceCode
+        var firstLine = context.SourceCode
             .Substring(node.Ast!.Extent.StartOffset).GetLines().First();
         
-        var index = firstName.LastIndexOf("# ConnectorError ");
+        var index = firstLine.LastIndexOf("# ConnectorError ");
         if (index > 0)
         {
-            var parameters = firstName.Substring(index + "# ConnectorError ".Length).Trim().Split(' ');
+            var parameters = firstLine.Substring(index + "# ConnectorError ".Length).Trim().Split(' ');
             if (parameters.Length == 4)
             {
                 headBlock.Content.Properties["ErrorLevel"].Value = parameters[0].Trim();
@@ -31,7 +31,7 @@ class ClassIfRule : ClassNodeRule<IfStatement>
             }
             else
             {
-                context.Logger.Add(MsgCategoryEm.ConvertingWarrning, $"{firstName}: the 'ConnectorError' comment should have 4 parameters.");
+                context.Logger.Add(MsgCategoryEm.ConvertingWarrning, $"{firstLine}: the 'ConnectorError' comment should have 4 parameters.");
             }
         }
 

@@ -83,9 +83,9 @@ internal class ClassForRule : ClassNodeRule<ForStatement>
                 item.Content.Properties["Step"].Value = signedStep.ToString();
                 item.Content.Properties["Index"].Value = iterator.OriginalSource;
 
-                var rule = new ForConvertResult { HeadItem = item };
-                rule.AddResult(_convertNode(node.Statement, context));
-                return rule;
+                var forResult = new ForConvertResult { HeadItem = item };
+                forResult.AddResult(_convertNode(node.Statement, context));
+                return forResult;
             }
         }
 
@@ -97,37 +97,37 @@ internal class ClassForRule : ClassNodeRule<ForStatement>
             preSequence.AddResult(initializerResult);
         }
 
-        var rule2 = new WhileConvertResult
+        var whileResult = new WhileConvertResult
         {
             HeadItem = DesignerItem.Create(context.BlocksPalette, "While"),
             FirtsIncrementor = node.Incrementors.Count() > 0
                                    ? _convertNode(node.Incrementors.First(), context)
                                    : null
         };
-        rule2.HeadItem.Content.Properties["Condition"].Value = convertCondition(node.Condition.OriginalSource);
-        rule2.AddResult(_convertNode(node.Statement, context));
-        if (rule2.FirtsIncrementor != null)
+        whileResult.HeadItem.Content.Properties["Condition"].Value = convertCondition(node.Condition.OriginalSource);
+        whileResult.AddResult(_convertNode(node.Statement, context));
+        if (whileResult.FirtsIncrementor != null)
         {
-            rule2.FirtsIncrementor.HeadItem.Content.DisplayName = "Loop incrementor";
-            rule2.AddResult(rule2.FirtsIncrementor);
+            whileResult.FirtsIncrementor.HeadItem.Content.DisplayName = "Loop incrementor";
+            whileResult.AddResult(whileResult.FirtsIncrementor);
         }
 
         foreach (var incrementor in node.Incrementors.Skip(1))
         {
             var incrementorResult = _convertNode(incrementor, context);
             incrementorResult.HeadItem.Content.DisplayName = "Loop incrementor";
-            rule2.AddResult(incrementorResult);
+            whileResult.AddResult(incrementorResult);
         }
 
         if (preSequence.Results.Count() > 0)
         {
-            preSequence.AddResult(rule2);
+            preSequence.AddResult(whileResult);
             return preSequence;
         }
 
-        setDisplayName(node, rule2.HeadItem, context);
+        setDisplayName(node, whileResult.HeadItem, context);
 
-        return rule2;
+        return whileResult;
     }
 }
 
@@ -135,16 +135,16 @@ internal class ClassWhileRule : ClassNodeRule<PowerShellParser.Common.While>
 {
     protected override RuleConvertResult _convert(in PowerShellParser.Common.While node, in ClassConvertContext context)
     {
-        var rule = new WhileConvertResult
+        var result = new WhileConvertResult
         {
             HeadItem = DesignerItem.Create(context.BlocksPalette, "While")
         };
-        rule.HeadItem.Content.Properties["Condition"].Value = convertCondition(node.Condition.OriginalSource);
-        rule.AddResult(_convertNode((node as PowerShellParser.Common.While).Statement, context));
+        result.HeadItem.Content.Properties["Condition"].Value = convertCondition(node.Condition.OriginalSource);
+        result.AddResult(_convertNode(node.Statement, context));
 
-        setDisplayName(node, rule.HeadItem, context);
+        setDisplayName(node, result.HeadItem, context);
 
-        return rule;
+        return result;
     }
 }
 
@@ -152,16 +152,16 @@ internal class ClassDoWhileRule : ClassNodeRule<DoWhile>
 {
     protected override RuleConvertResult _convert(in DoWhile node, in ClassConvertContext context)
     {
-        var rule = new DoWhileConvertResult
+        var result = new DoWhileConvertResult
         {
             HeadItem = DesignerItem.Create(context.BlocksPalette, "While"),
         };
-        rule.HeadItem.Content.Properties["Condition"].Value = convertCondition(node.Condition.OriginalSource);
-        rule.AddResult(_convertNode((node as DoWhile).Statement, context));
+        result.HeadItem.Content.Properties["Condition"].Value = convertCondition(node.Condition.OriginalSource);
+        result.AddResult(_convertNode(node.Statement, context));
 
-        setDisplayName(node, rule.HeadItem, context);
+        setDisplayName(node, result.HeadItem, context);
 
-        return rule;
+        return result;
     }
 }
 
@@ -169,16 +169,16 @@ internal class ClassDoUntilRule : ClassNodeRule<DoUntil>
 {
     protected override RuleConvertResult _convert(in DoUntil node, in ClassConvertContext context)
     {
-        var rule = new DoWhileConvertResult
+        var result = new DoWhileConvertResult
         {
             HeadItem = DesignerItem.Create(context.BlocksPalette, "While")
         };
-        rule.HeadItem.Content.Properties["Condition"].Value = $"-not ({node.Condition.OriginalSource})";
-        rule.AddResult(_convertNode((node as DoUntil).Statement, context));
+        result.HeadItem.Content.Properties["Condition"].Value = $"-not ({node.Condition.OriginalSource})";
+        result.AddResult(_convertNode(node.Statement, context));
 
-        setDisplayName(node, rule.HeadItem, context);
+        setDisplayName(node, result.HeadItem, context);
 
-        return rule;
+        return result;
     }
 }
 
@@ -186,16 +186,16 @@ internal class ClassForEachRule : ClassNodeRule<ForEachStatement>
 {
     protected override RuleConvertResult _convert(in ForEachStatement node, in ClassConvertContext context)
     {
-        var rule = new ForEachConvertResult
+        var result = new ForEachConvertResult
         {
             HeadItem = DesignerItem.Create(context.BlocksPalette, "ForeachList")
         };
-        rule.HeadItem.Content.Properties["Items"].Value = node.Expression.OriginalSource;
-        rule.HeadItem.Content.Properties["Item"].Value = node.Identifier.OriginalSource;
-        rule.AddResult(_convertNode((node as ForEachStatement).Statement, context));
+        result.HeadItem.Content.Properties["Items"].Value = node.Expression.OriginalSource;
+        result.HeadItem.Content.Properties["Item"].Value = node.Identifier.OriginalSource;
+        result.AddResult(_convertNode(node.Statement, context));
 
-        setDisplayName(node, rule.HeadItem, context);
+        setDisplayName(node, result.HeadItem, context);
 
-        return rule;
+        return result;
     }
 }

@@ -68,7 +68,7 @@ internal abstract class ClassNodeRule<T> : ClassRuleBase
         (@"\s-(ge)\s", " >= "),
         (@"\s-(lt)\s", " < "),
         (@"\s-(le)\s", " <= "),
-    }.Select(x => new ComparisonReplacment(new Regex(x.Item1, RegexOptions.IgnoreCase | RegexOptions.Compiled), x.Item2)).ToList();
+    }.Select(x => new ComparisonReplacment(new Regex(x.From, RegexOptions.IgnoreCase | RegexOptions.Compiled), x.To)).ToList();
 
     // Placed instead of code that could not be converted
     private const string TodoMessage = "TODO: the AI could not understand what should be here, fix manualy please";
@@ -158,7 +158,7 @@ internal abstract class ClassNodeRule<T> : ClassRuleBase
                     {
                         varInfo.CreateVarible(in context);
                         if (varInfo.IsSimpleCase && varInfo.Param is InitConstantParam &&
-                            ((Node)assignment).Ast?.Parent is NamedBlockAst { Parent: ScriptBlockAst { Parent: null } })
+                            assignment.Ast?.Parent is NamedBlockAst { Parent: ScriptBlockAst { Parent: null } })
                         {
                             continue;
                         }
@@ -422,7 +422,7 @@ internal abstract class ClassNodeRule<T> : ClassRuleBase
         {
             var node = nodes.ElementAt(i);
 
-            Helpers.ClassShould.True(() => isExpression(node));
+            ClassShould.True(() => isExpression(node));
 
             if (convertLabel(node, context) is LabelResult label)
             {
@@ -435,7 +435,7 @@ internal abstract class ClassNodeRule<T> : ClassRuleBase
 
                 sequenceResult.AddResult(label);
             }
-            else if (convertGoto(node, context) is GotoResult @goto)
+            else if (convertGoto(node, context) is GotoResult gotoResult)
             {
                 if (expCounter > 1)
                 {
@@ -444,12 +444,12 @@ internal abstract class ClassNodeRule<T> : ClassRuleBase
                     expCounter = 1;
                 }
 
-                sequenceResult.AddResult(@goto);
+                sequenceResult.AddResult(gotoResult);
             }
             else
             {
                 var property = item.Content.Properties[$"Expression{expCounter}"];
-                property.Value = ConvertUnderliningFunctionCall(node, context, true) ? ClassNodeRule<T>.TodoMessage : node.OriginalSource ?? "";
+                property.Value = ConvertUnderliningFunctionCall(node, context, true) ? TodoMessage : node.OriginalSource ?? "";
                 expCounter++;
                 previousNode = node;
             }
@@ -487,7 +487,7 @@ internal abstract class ClassNodeRule<T> : ClassRuleBase
         int assItemCount = calcGroupsCount(assCount, assCounter);
         for (int i = 0; i < assItemCount; i++)
         {
-            var assignmentsPart = assignments.Skip(i * 10).Take(10);
+            var assignmentsPart = assignments.Skip(i * assCounter).Take(assCounter);
             RuleConvertResult res = convertNodesToAssignItem_part(in assignmentsPart, context);
             sequenceResult.AddResult(res);
         }
@@ -516,11 +516,11 @@ internal abstract class ClassNodeRule<T> : ClassRuleBase
         foreach (Assignment ass in assignments)
         {
             item.Content.Properties[$"Variable{index}"].Value = ass.Left.OriginalSource;
-            item.Content.Properties[$"Expression{index}"].Value = ConvertUnderliningFunctionCall(ass.Right, context, false) ? ClassNodeRule<T>.TodoMessage : ass.Right.OriginalSource;
+            item.Content.Properties[$"Expression{index}"].Value = ConvertUnderliningFunctionCall(ass.Right, context, false) ? TodoMessage : ass.Right.OriginalSource;
 
-            if (((Node)ass).Ast is AssignmentStatementAst ast &&
+            if (ass.Ast is AssignmentStatementAst ast &&
                     ast.Operator != TokenKind.Equals &&
-                    item.Content.Properties[$"Expression{index}"].Value != ClassNodeRule<T>.TodoMessage)
+                    item.Content.Properties[$"Expression{index}"].Value != TodoMessage)
             {
                 var opSymbol =
                          ast.Operator switch
@@ -536,13 +536,12 @@ internal abstract class ClassNodeRule<T> : ClassRuleBase
                 if (ast.Left is not VariableExpressionAst)
                     throw new NotSupportedException($"Compound assignment requires a simple variable target: {ast.Extent.Text}");
 
-                var instVar = item.Content.Properties[$"Expression{index}"];
-                instVar.Value = $"{ass.Left.OriginalSource} {opSymbol} ({ass.Right.OriginalSource})";
+                item.Content.Properties[$"Expression{index}"].Value = $"{ass.Left.OriginalSource} {opSymbol} ({ass.Right.OriginalSource})";
             }
 
 
 
-            VarInfo.Create(in ass, in context).Item1?.CreateVarible(in context);
+            VarInfo.Create(in ass, in context).VarInfo?.CreateVarible(in context);
 
             index++;
         }
@@ -649,8 +648,7 @@ internal abstract class ClassNodeRule<T> : ClassRuleBase
 
             // Create excel document variable and instance
             varInfo = excelVar.VarInfo;
-            var curAssignment = currentAssignment;
-            var assignmentMemberVariable = ((IdentifierName)curAssignment.Left).Name;
+            var assignmentMemberVariable = ((IdentifierName)currentAssignment.Left).Name;
 
             (bool isGlobalWV, string wvName) =
                                     VarInfo.GetIsGlobalAndVarName(in assignmentMemberVariable);
@@ -661,9 +659,9 @@ internal abstract class ClassNodeRule<T> : ClassRuleBase
 
             DesignerItem openExcelDocumentItem = DesignerItem.Create(context.BlocksPalette, "OpenExcelDocument");// Create excel using block
             openExcelDocumentItem.Content.Properties["ExcelInstance"].Value = $"${varInfo.Name}";
-            openExcelDocumentItem.Content.Properties["ExcelWorkbookInstance"].Value = curAssignment.Left.OriginalSource;
+            openExcelDocumentItem.Content.Properties["ExcelWorkbookInstance"].Value = currentAssignment.Left.OriginalSource;
             openExcelDocumentItem.Content.Properties["UseCOM"].Value = varInfo.IsComObject.ToString().FirstCharToUpper();
-            openExcelDocumentItem.Content.Properties["Path"].Value = ((Invocation)curAssignment.Right).Arguments.Arguments.First().OriginalSource;
+            openExcelDocumentItem.Content.Properties["Path"].Value = ((Invocation)currentAssignment.Right).Arguments.Arguments.First().OriginalSource;
             openExcelDocumentItem.Content.Properties["Visible"].Value = ((VisibleInfoParam)varInfo.Param).IsVisible.ToString().FirstCharToUpper();
 
             pushItemResult(openExcelDocumentItem, sequenceResult, context, pushAccumulatorAction, currentAssignment);
@@ -684,8 +682,7 @@ internal abstract class ClassNodeRule<T> : ClassRuleBase
 
             // Create word document variable and instance
             varInfo = wordVar.VarInfo;
-            var curAssignment = currentAssignment;
-            var assignmentMemberVariable = ((IdentifierName)curAssignment.Left).Name;
+            var assignmentMemberVariable = ((IdentifierName)currentAssignment.Left).Name;
 
             (bool isGlobalWV, string wvName) =
                                     VarInfo.GetIsGlobalAndVarName(in assignmentMemberVariable);
@@ -696,9 +693,9 @@ internal abstract class ClassNodeRule<T> : ClassRuleBase
 
             DesignerItem openWordDocItem = DesignerItem.Create(context.BlocksPalette, "OpenWordDocument");// Create word using block
             openWordDocItem.Content.Properties["WordInstance"].Value = $"${varInfo.Name}";
-            openWordDocItem.Content.Properties["WordDocumentInstance"].Value = curAssignment.Left.OriginalSource;
+            openWordDocItem.Content.Properties["WordDocumentInstance"].Value = currentAssignment.Left.OriginalSource;
             openWordDocItem.Content.Properties["UseCOM"].Value = varInfo.IsComObject.ToString().FirstCharToUpper();
-            openWordDocItem.Content.Properties["Path"].Value = ((Invocation)curAssignment.Right).Arguments.Arguments.First().OriginalSource;
+            openWordDocItem.Content.Properties["Path"].Value = ((Invocation)currentAssignment.Right).Arguments.Arguments.First().OriginalSource;
             openWordDocItem.Content.Properties["Visible"].Value = ((VisibleInfoParam)varInfo.Param).IsVisible.ToString().FirstCharToUpper();
 
             pushItemResult(openWordDocItem, sequenceResult, context, pushAccumulatorAction, currentAssignment);
@@ -760,8 +757,8 @@ internal abstract class ClassNodeRule<T> : ClassRuleBase
                 }
                 else if (rightVariable.VarInfo.TypeName == "Excel.Range")
                 {
-                    var isRow = default(bool?);
-                    var isOtherRowColumn = default(bool?);
+                    bool? isRow = null;
+                    bool? isOtherRowColumn = null;
                     var otherName = "";
 
                     // Create int var
@@ -889,13 +886,13 @@ internal abstract class ClassNodeRule<T> : ClassRuleBase
                                 : TryConvertSpecificProcesses(argStringConstant, comandAst, context);
                 if (designerItem == null)
                 {
-                    var chatPlpFunction = context.ChatGPTFunctionPalette[argStringConstant.Value];
-                    if (chatPlpFunction == null)
+                    var paletteFunction = context.ChatGPTFunctionPalette[argStringConstant.Value];
+                    if (paletteFunction == null)
                     {
                         return false;
                     }
 
-                    designerItem = chatPlpFunction.CreateItem(comandAst, context);
+                    designerItem = paletteFunction.CreateItem(comandAst, context);
                 }
 
                 pushItemResult(designerItem, sequenceResult, context, pushAccumulatorAction, node);
@@ -937,9 +934,7 @@ internal abstract class ClassNodeRule<T> : ClassRuleBase
                                             in IReadOnlyList<CommandElementAst> args,
                                             in ILogger logger)
     {
-        string localArgName = argName;
-        IReadOnlyList<CommandElementAst> localArgs = args;
-        if (findArgument(localArgName, in localArgs) is var arg && arg != null)
+        if (findArgument(argName, args) is var arg && arg != null)
         {
             if (arg is HashtableAst hashtable)
             {
@@ -1018,12 +1013,10 @@ internal abstract class ClassNodeRule<T> : ClassRuleBase
             }
 
             // -InParams
-            var inParName = "-InParams";
-            var inParams = findHashtableArgument(in inParName, commandElements, context.Logger);
+            var inParams = findHashtableArgument("-InParams", commandElements, context.Logger);
 
             // -OutParams
-            var outParName = "-OutParams";
-            var outParams = findHashtableArgument(in outParName, commandElements, context.Logger);
+            var outParams = findHashtableArgument("-OutParams", commandElements, context.Logger);
 
             // '[{"Name":"input","Direction":"In","ClrType":"String","Value":"input value"},{"Name":"output","Direction":"Out","ClrType":"String"}]'
             if (getProcessArguments(in inParams, in outParams) is string jsonText)

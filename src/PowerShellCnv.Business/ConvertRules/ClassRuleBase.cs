@@ -11,31 +11,30 @@ using System.Reflection;
 namespace PowerShellCnv.Business.ConvertRules;
 internal abstract class ClassRuleBase : IConvertRule
 {
-    private static readonly IReadOnlyDictionary<Type, (ClassRuleBase, MethodInfo)> PaletteDic;
+    private static readonly IReadOnlyDictionary<Type, (ClassRuleBase, MethodInfo)> RulesDic;
     static ClassRuleBase()
     {
         var types = typeof(ClassRuleBase).Assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(ClassRuleBase)) && t.IsAbstract == false);
-        var da = new Dictionary<Type, (ClassRuleBase, MethodInfo)>();
+        var rules = new Dictionary<Type, (ClassRuleBase, MethodInfo)>();
         foreach (var t in types)
         {
             var baseType = t.BaseType;
             ClassShould.True(() => baseType.IsGenericType);
-            var tabacon_type = baseType.GetGenericArguments().First();
+            var nodeType = baseType.GetGenericArguments().First();
             var instance = (ClassRuleBase)Activator.CreateInstance(t);
             var method = t.GetMethod("_convert", BindingFlags.NonPublic | BindingFlags.Instance);
             ClassShould.True(() => method != null);
-            da.Add(tabacon_type, (instance, method));
+            rules.Add(nodeType, (instance, method));
         }
-        PaletteDic = da;
+        RulesDic = rules;
     }
     public static RuleConvertResult Convert(in Node node, in ClassConvertContext context)
     {
         Type nodeType = node.GetType();
-        if (PaletteDic.ContainsKey(nodeType))
+        if (RulesDic.ContainsKey(nodeType))
         {
-            var (instance, method) = PaletteDic[nodeType];
-            var r = (RuleConvertResult)method.Invoke(instance, BindingFlags.DoNotWrapExceptions, null, new object[] { node, context }, null);
-            return r;
+            var (instance, method) = RulesDic[nodeType];
+            return (RuleConvertResult)method.Invoke(instance, BindingFlags.DoNotWrapExceptions, null, new object[] { node, context }, null);
         }
         else
         {
@@ -52,7 +51,7 @@ internal abstract class ClassRuleBase : IConvertRule
         {
             int i = node.Ast.Extent.StartLineNumber - 1;
             var comments = new List<string>();
-            while ((i = i - 1) >= 0)
+            while (--i >= 0)
             {
                 var line = context.SourceCodeLines[i].TrimStart();
                 if (line.StartsWith('#'))
