@@ -17,7 +17,7 @@ namespace PowerShellCnv.Business.ConvertRules;
 /// </summary>
 internal record IfConvertResult :  ContainerConvertResult {
     readonly List<RuleConvertResult> _Else = [];
-    readonly DesignerItem? fv;
+    readonly DesignerItem? _HeadItem;
     public IEnumerable<RuleConvertResult> Else=> _Else;
     public void AddToElse(in RuleConvertResult result) {
         if (result is not EmptyConvertResult) { 
@@ -27,7 +27,7 @@ internal record IfConvertResult :  ContainerConvertResult {
         }
     }
     #region RuleConvertResult
-    internal override DesignerItem? HeadItem { get => fv; init => fv = value; }
+    internal override DesignerItem? HeadItem { get => _HeadItem; init => _HeadItem = value; }
     internal override void VisitAll(Action<RuleConvertResult> action) {
         action(this);
         _Results.ForEach(r=>r.VisitAll(action));
@@ -77,13 +77,13 @@ internal record IfConvertResult :  ContainerConvertResult {
     /// <inheritdoc/>
     public override int GetHashCode(){
         return ((base.GetHashCode() * -1521134295) + EqualityComparer<List<RuleConvertResult>>.Default.GetHashCode(_Else))
-                * -1521134295 + EqualityComparer<DesignerItem>.Default.GetHashCode(fv);
+                * -1521134295 + EqualityComparer<DesignerItem>.Default.GetHashCode(_HeadItem);
     }
     /// <inheritdoc/>
     public virtual bool Equals(IfConvertResult? other) 
-        => ReferenceEquals(this, other) || (base.Equals(other) && EqualityComparer<List<RuleConvertResult>>.Default.Equals(_Else, other._Else) && EqualityComparer<DesignerItem>.Default.Equals(fv, other.fv));
+        => ReferenceEquals(this, other) || (base.Equals(other) && EqualityComparer<List<RuleConvertResult>>.Default.Equals(_Else, other._Else) && EqualityComparer<DesignerItem>.Default.Equals(_HeadItem, other._HeadItem));
     /// <inheritdoc/>
-    protected IfConvertResult(IfConvertResult original) : base(original) { _Else = original._Else; fv = original.fv; }//just for with
+    protected IfConvertResult(IfConvertResult original) : base(original) { _Else = original._Else; _HeadItem = original._HeadItem; }//just for with
     /// <inheritdoc/>
     public IfConvertResult() : base() {  }//just for ctor
     #endregion
@@ -150,8 +150,8 @@ internal record ShouldStopResult : TrivialIfResult{
     #endregion
 }
 internal record GotoResult : RuleConvertResult{
-    readonly string fw;
-    public string LabelName { get=> fw; init => fw = value; }
+    readonly string _LabelName;
+    public string LabelName { get=> _LabelName; init => _LabelName = value; }
     #region Records methods
     /// <inheritdoc/>
     public override string ToString() {
@@ -174,21 +174,21 @@ internal record GotoResult : RuleConvertResult{
 
     /// <inheritdoc/>
     public override int GetHashCode()
-        => base.GetHashCode() * -1521134295 + EqualityComparer<string>.Default.GetHashCode(fw);
+        => base.GetHashCode() * -1521134295 + EqualityComparer<string>.Default.GetHashCode(_LabelName);
     /// <inheritdoc/>
     public virtual bool Equals(GotoResult? other) 
         => ReferenceEquals(this, other) || 
-           (base.Equals(other) && EqualityComparer<string>.Default.Equals(fw, other.fw));
+           (base.Equals(other) && EqualityComparer<string>.Default.Equals(_LabelName, other._LabelName));
 
     /// <inheritdoc/>
-    protected GotoResult(GotoResult original) : base(original) { fw = original.fw; }
+    protected GotoResult(GotoResult original) : base(original) { _LabelName = original._LabelName; }
     /// <inheritdoc/>
-    public GotoResult() : base() { fw = string.Empty;}//just for ctor
+    public GotoResult() : base() { _LabelName = string.Empty;}//just for ctor
     #endregion
 }
 internal record LabelResult : RuleConvertResult{
-    readonly string fx;
-    public string LabelName { get=> fx; init => fx = value; }
+    readonly string _LabelName;
+    public string LabelName { get=> _LabelName; init => _LabelName = value; }
     #region Records methods
     /// <inheritdoc/>
     public override string ToString() {
@@ -211,17 +211,17 @@ internal record LabelResult : RuleConvertResult{
 
     /// <inheritdoc/>
     public override int GetHashCode()
-        => base.GetHashCode() * -1521134295 + EqualityComparer<string>.Default.GetHashCode(fx);
+        => base.GetHashCode() * -1521134295 + EqualityComparer<string>.Default.GetHashCode(_LabelName);
     /// <inheritdoc/>
     public virtual bool Equals(LabelResult? other) 
         => ReferenceEquals(this, other) || 
-           (base.Equals(other) && EqualityComparer<string>.Default.Equals(fx, other.fx));
+           (base.Equals(other) && EqualityComparer<string>.Default.Equals(_LabelName, other._LabelName));
 
     /// <inheritdoc/>
-    protected LabelResult(LabelResult original) : base(original) { fx = original.fx; }
+    protected LabelResult(LabelResult original) : base(original) { _LabelName = original._LabelName; }
     /// <inheritdoc/>
 
-    public LabelResult() : base() { fx = string.Empty; }//just for ctor
+    public LabelResult() : base() { _LabelName = string.Empty; }//just for ctor
     #endregion
 }
 /// <summary>
@@ -236,7 +236,7 @@ internal record SwitchConvertResult :ContainerConvertResult  {
     /// Algunos casos pueden estar vacíos, por esto se guarda en un diccionario cada caso y su estructura de conversión
     /// </summary>
     readonly Dictionary<string, List<RuleConvertResult>> CasesDic = [];
-    readonly DesignerItem? fy;
+    readonly DesignerItem? _HeadItem;
     #region Members
     public IEnumerable<string> AllCasesKeys => CasesDic.Keys;
     public IEnumerable<RuleConvertResult> this[string caseKey] => CasesDic[caseKey];
@@ -254,7 +254,7 @@ internal record SwitchConvertResult :ContainerConvertResult  {
 
     #endregion 
     #region RuleConvertResult
-    internal override DesignerItem? HeadItem { get => fy; init => fy = value; }
+    internal override DesignerItem? HeadItem { get => _HeadItem; init => _HeadItem = value; }
     internal override void VisitAll(Action<RuleConvertResult> action) {
         action(this);
         _Results.ForEach(r=>r.VisitAll(action));
@@ -303,13 +303,13 @@ internal record SwitchConvertResult :ContainerConvertResult  {
     /// <inheritdoc/>
     public override int GetHashCode() {
         return ((base.GetHashCode() * -1521134295) + EqualityComparer<Dictionary<string, List<RuleConvertResult>>>.Default.GetHashCode(CasesDic))
-                * -1521134295 + EqualityComparer<DesignerItem>.Default.GetHashCode(fy);
+                * -1521134295 + EqualityComparer<DesignerItem>.Default.GetHashCode(_HeadItem);
     }
     /// <inheritdoc/>
     public virtual bool Equals(SwitchConvertResult? other) 
-        => ReferenceEquals(this, other) || (base.Equals(other) && EqualityComparer<Dictionary<string, List<RuleConvertResult>>>.Default.Equals(CasesDic, other.CasesDic) && EqualityComparer<DesignerItem>.Default.Equals(fy, other.fy));
+        => ReferenceEquals(this, other) || (base.Equals(other) && EqualityComparer<Dictionary<string, List<RuleConvertResult>>>.Default.Equals(CasesDic, other.CasesDic) && EqualityComparer<DesignerItem>.Default.Equals(_HeadItem, other._HeadItem));
     /// <inheritdoc/>
-    protected SwitchConvertResult(SwitchConvertResult original) : base(original) { CasesDic = original.CasesDic; fy = original.fy; }//just for with
+    protected SwitchConvertResult(SwitchConvertResult original) : base(original) { CasesDic = original.CasesDic; _HeadItem = original._HeadItem; }//just for with
     /// <inheritdoc/>
     public SwitchConvertResult() : base() {  }//just for ctor
     #endregion
@@ -317,7 +317,7 @@ internal record SwitchConvertResult :ContainerConvertResult  {
 internal record TryCatchConvertResult : ContainerConvertResult {
     readonly List<RuleConvertResult> _Catch = new();
     readonly List<RuleConvertResult> _Finally = new();
-    readonly DesignerItem? fz;
+    readonly DesignerItem? _HeadItem;
     public IEnumerable<RuleConvertResult> Catch => _Catch;
     public void AddToCatch(in RuleConvertResult result) {
         foreach (RuleConvertResult res in RuleConvertResult.toFlatResults(in result))  { 
@@ -333,7 +333,7 @@ internal record TryCatchConvertResult : ContainerConvertResult {
         }
     }
     #region RuleConvertResult
-    internal override DesignerItem? HeadItem { get => fz; init => fz = value; }
+    internal override DesignerItem? HeadItem { get => _HeadItem; init => _HeadItem = value; }
     internal override void VisitAll(Action<RuleConvertResult> action) {
         action(this);
         _Results.ForEach(r=>r.VisitAll(action));
@@ -370,23 +370,23 @@ internal record TryCatchConvertResult : ContainerConvertResult {
     public override int GetHashCode() {
         return ((base.GetHashCode() * -1521134295 + EqualityComparer<List<RuleConvertResult>>.Default.GetHashCode(_Catch))
                 * -1521134295 + EqualityComparer<List<RuleConvertResult>>.Default.GetHashCode(_Finally))
-                * -1521134295 + EqualityComparer<DesignerItem>.Default.GetHashCode(fz);
+                * -1521134295 + EqualityComparer<DesignerItem>.Default.GetHashCode(_HeadItem);
     }
     /// <inheritdoc/>
     public virtual bool Equals(TryCatchConvertResult? other) 
         => ReferenceEquals(this, other) || 
            (base.Equals(other) && EqualityComparer<List<RuleConvertResult>>.Default.Equals(_Catch, other._Catch)
                                && EqualityComparer<List<RuleConvertResult>>.Default.Equals(_Finally, other._Finally)
-                               && EqualityComparer<DesignerItem>.Default.Equals(fz, other.fz));
+                               && EqualityComparer<DesignerItem>.Default.Equals(_HeadItem, other._HeadItem));
     /// <inheritdoc/>
-    protected TryCatchConvertResult(TryCatchConvertResult original) : base(original) { _Catch= original._Catch; _Finally = original._Finally; fz = original.fz; }
+    protected TryCatchConvertResult(TryCatchConvertResult original) : base(original) { _Catch= original._Catch; _Finally = original._Finally; _HeadItem = original._HeadItem; }
     /// <inheritdoc/>
     public TryCatchConvertResult() : base() {  }//just for ctor
     #endregion
 }
 internal record ThrowConvertResult : RuleConvertResult{
-    readonly string ga;
-    public string ExceptionTypeName { get=> ga; init => ga = value; }
+    readonly string _ExceptionTypeName;
+    public string ExceptionTypeName { get=> _ExceptionTypeName; init => _ExceptionTypeName = value; }
     #region Records methods
     /// <inheritdoc/>
     public override string ToString() {
@@ -409,25 +409,25 @@ internal record ThrowConvertResult : RuleConvertResult{
 
     /// <inheritdoc/>
     public override int GetHashCode()
-        => base.GetHashCode() * -1521134295 + EqualityComparer<string>.Default.GetHashCode(ga);
+        => base.GetHashCode() * -1521134295 + EqualityComparer<string>.Default.GetHashCode(_ExceptionTypeName);
     /// <inheritdoc/>
     public virtual bool Equals(ThrowConvertResult? other) 
         => ReferenceEquals(this, other) || 
-           (base.Equals(other) && EqualityComparer<string>.Default.Equals(ga, other.ga));
+           (base.Equals(other) && EqualityComparer<string>.Default.Equals(_ExceptionTypeName, other._ExceptionTypeName));
 
     /// <inheritdoc/>
-    protected ThrowConvertResult(ThrowConvertResult original) : base(original) { ga = original.ga; }
+    protected ThrowConvertResult(ThrowConvertResult original) : base(original) { _ExceptionTypeName = original._ExceptionTypeName; }
     /// <inheritdoc/>
-    public ThrowConvertResult() : base() { ga = null!;}//just for ctor
+    public ThrowConvertResult() : base() { _ExceptionTypeName = null!;}//just for ctor
     #endregion
 }
 internal record LoopConvertResult : ContainerConvertResult{
-    readonly RuleConvertResult gb = null!;
-    readonly DesignerItem? gc;
-    public RuleConvertResult FirtsIncrementor { get=> gb; init => gb = value; }
+    readonly RuleConvertResult _FirtsIncrementor = null!;
+    readonly DesignerItem? _HeadItem;
+    public RuleConvertResult FirtsIncrementor { get=> _FirtsIncrementor; init => _FirtsIncrementor = value; }
     public virtual string OutIterationConnection=> "Iteration";
     #region RuleConvertResult
-    internal override DesignerItem? HeadItem { get => gc; init => gc = value; }
+    internal override DesignerItem? HeadItem { get => _HeadItem; init => _HeadItem = value; }
     internal override void VisitAll(Action<RuleConvertResult> action) {
         action(this);
         _Results.ForEach(r=>r.VisitAll(action));
@@ -460,15 +460,15 @@ internal record LoopConvertResult : ContainerConvertResult{
 
     /// <inheritdoc/>
     public override int GetHashCode()
-        => (base.GetHashCode() * -1521134295 + EqualityComparer<RuleConvertResult>.Default.GetHashCode(gb))
-                * -1521134295 + EqualityComparer<DesignerItem>.Default.GetHashCode(gc);
+        => (base.GetHashCode() * -1521134295 + EqualityComparer<RuleConvertResult>.Default.GetHashCode(_FirtsIncrementor))
+                * -1521134295 + EqualityComparer<DesignerItem>.Default.GetHashCode(_HeadItem);
     /// <inheritdoc/>
     public virtual bool Equals(LoopConvertResult? other) 
         => ReferenceEquals(this, other) || 
-           (base.Equals(other) && EqualityComparer<RuleConvertResult>.Default.Equals(gb, other.gb) && EqualityComparer<DesignerItem>.Default.Equals(gc, other.gc));
+           (base.Equals(other) && EqualityComparer<RuleConvertResult>.Default.Equals(_FirtsIncrementor, other._FirtsIncrementor) && EqualityComparer<DesignerItem>.Default.Equals(_HeadItem, other._HeadItem));
 
     /// <inheritdoc/>
-    protected LoopConvertResult(LoopConvertResult original) : base(original) { gb = original.gb; gc = original.gc; }
+    protected LoopConvertResult(LoopConvertResult original) : base(original) { _FirtsIncrementor = original._FirtsIncrementor; _HeadItem = original._HeadItem; }
     /// <inheritdoc/>
     public LoopConvertResult() : base() {  }//just for ctor
     #endregion Records methods
@@ -541,8 +541,7 @@ internal record DoWhileConvertResult : LoopConvertResult{
     /// <inheritdoc/>
     public override string OutIterationConnection => "Iteration";
     public DesignerItem CreateIfItem(in ClassBlocksPalette blocksPalette) {
-        ref readonly ClassBlocksPalette paletteRef =ref blocksPalette;
-        DesignerItem ifItem = DesignerItem.Create(in paletteRef,$"IfCondition");
+        DesignerItem ifItem = DesignerItem.Create(in blocksPalette, "IfCondition");
         ifItem.Content.Properties["Condition"].Value= HeadItem!.Content.Properties["Condition"].Value;
         return ifItem;
     }

@@ -14,7 +14,6 @@ namespace PowerShellCnv.Business.ConvertRules;
 /// </summary>
 public record RuleConvertResult
 {
-    protected virtual Type EqualityContract => typeof(RuleConvertResult);
 
     // Public members for record (with get accessors)
     // could be accessed in nodes linking process
@@ -110,8 +109,7 @@ public record RuleConvertResult
         else if (result is not EmptyConvertResult)
             resNew.Add(result);
 
-        IEnumerable<RuleConvertResult> conv = resNew;
-        return conv;
+        return resNew;
     }
 
     // Record methods
@@ -171,8 +169,6 @@ internal record EmptyConvertResult : RuleConvertResult
 {
     public static readonly EmptyConvertResult Instance = new EmptyConvertResult();
 
-    protected override Type EqualityContract => typeof(EmptyConvertResult);
-
     private EmptyConvertResult()
     {
     }
@@ -184,8 +180,6 @@ internal record EmptyConvertResult : RuleConvertResult
 internal abstract record ContainerConvertResult : RuleConvertResult
 {
     protected readonly List<RuleConvertResult> _Results;
-
-    protected override Type EqualityContract => typeof(ContainerConvertResult);
 
     public IEnumerable<RuleConvertResult> Results => _Results;
 
@@ -229,7 +223,7 @@ internal abstract record ContainerConvertResult : RuleConvertResult
     public virtual bool Equals(ContainerConvertResult? other)
         => (object)this == other || base.Equals(other) && EqualityComparer<List<RuleConvertResult>>.Default.Equals(_Results, other._Results);
 
-    protected ContainerConvertResult(ContainerConvertResult original) : base((RuleConvertResult)original)
+    protected ContainerConvertResult(ContainerConvertResult original) : base(original)
     {
         _Results = original._Results;
     }
@@ -250,7 +244,6 @@ internal abstract record ContainerConvertResult : RuleConvertResult
 /// </summary>
 internal record SequenceConvertResult : ContainerConvertResult
 {
-    protected override Type EqualityContract => typeof(SequenceConvertResult);
 
     internal override void VisitAll(Action<RuleConvertResult> action) => _Results.ForEach(r => r.VisitAll(action));
 

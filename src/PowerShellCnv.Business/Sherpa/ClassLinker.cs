@@ -18,8 +18,7 @@ namespace PowerShellCnv.Business.Sherpa
         {
             contex.Cancellation.Check();
             contex.ProgessCallback.Link.Start();
-            RuleConvertResult rootResult = convertResult;
-            LinkResults(in rootResult, ProcessData.ClassFriendToLinker.get_Connections(in sherpaPage), contex.Cancellation);
+            LinkResults(in convertResult, ProcessData.ClassFriendToLinker.get_Connections(in sherpaPage), contex.Cancellation);
             contex.Cancellation.Check();
             if (convertResult is EmptyConvertResult)
             {
@@ -36,9 +35,9 @@ namespace PowerShellCnv.Business.Sherpa
             contex.Cancellation.Check();
             //mmmmmmm!  ref on lambda
             var blocksPalette = contex.BlocksPalette;
-            var addMessageToLog = contex.Logger;
+            var logger = contex.Logger;
 
-            convertResult.VisitAll(r => ReplaceDoWhileToIfAndReconnectItems(in sherpaPage, r,in blocksPalette, in addMessageToLog));
+            convertResult.VisitAll(r => ReplaceDoWhileToIfAndReconnectItems(in sherpaPage, r,in blocksPalette, in logger));
             MarkGotoAsAbort(in convertResult);
             RemoveGotosWithReconnectToLabel(in sherpaPage, in convertResult, contex.Logger);
             ReplaceGotoToAbort(in sherpaPage, in convertResult, contex.BlocksPalette);

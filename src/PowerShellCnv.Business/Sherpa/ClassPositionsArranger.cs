@@ -38,7 +38,7 @@ namespace PowerShellCnv.Business.Sherpa
 
 
             contex.Cancellation.Check();
-            Arrange_Сurr(root.Start.HeadItem, root.Connections, root.DesignerItems, relativeLeft, relativeTop, new Dictionary<Guid, int>(), new HashSet<Guid>());
+            Arrange_Curr(root.Start.HeadItem, root.Connections, root.DesignerItems, relativeLeft, relativeTop, new Dictionary<Guid, int>(), new HashSet<Guid>());
 
 
             contex.Cancellation.Check();
@@ -102,10 +102,10 @@ namespace PowerShellCnv.Business.Sherpa
         ///================================================================================================
         public void ArrangeEmptyProject(in DesignerItem start, in DesignerItem stop)
         {
-            bool flag = start.Content.InternalName == ConstInternalNames.Start;
-            ClassShould.True(ref flag);
-            flag = stop.Content.InternalName == ConstInternalNames.ReturnOrStop;
-            ClassShould.True(ref flag);
+            bool nameMatches = start.Content.InternalName == ConstInternalNames.Start;
+            ClassShould.True(ref nameMatches);
+            nameMatches = stop.Content.InternalName == ConstInternalNames.ReturnOrStop;
+            ClassShould.True(ref nameMatches);
             SetTop(stop, start.Height + VerticalGap);
         }
 
@@ -207,7 +207,7 @@ namespace PowerShellCnv.Business.Sherpa
         }
 
         ///================================================================================================
-        private static void Arrange_Сurr(DesignerItem item, in IEnumerable<Connection> connections, in IEnumerable<DesignerItem> designerItems,
+        private static void Arrange_Curr(DesignerItem item, in IEnumerable<Connection> connections, in IEnumerable<DesignerItem> designerItems,
             in RelativePosition relativeLeft, in RelativePosition relativeTop, in Dictionary<Guid, int> idRelativeTopDic, in HashSet<Guid> visitedItems)
         {
             if (visitedItems.Contains(item.ID))
@@ -227,7 +227,7 @@ namespace PowerShellCnv.Business.Sherpa
                     continue;
                 }
                 var output = designerItems.Single(i => i.ID == c.SinkID);
-                Arrange_Сurr(output, connections, designerItems, relativeLeft, relativeTop, idRelativeTopDic, visitedItems);
+                Arrange_Curr(output, connections, designerItems, relativeLeft, relativeTop, idRelativeTopDic, visitedItems);
             }
 
             idRelativeTopDic.Remove(item.ID);
