@@ -14,7 +14,6 @@ namespace PowerShellCnv.Business.ConvertRules;
 /// </summary>
 public record RuleConvertResult
 {
-
     // Public members for record (with get accessors)
     // could be accessed in nodes linking process
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
@@ -244,7 +243,6 @@ internal abstract record ContainerConvertResult : RuleConvertResult
 /// </summary>
 internal record SequenceConvertResult : ContainerConvertResult
 {
-
     internal override void VisitAll(Action<RuleConvertResult> action) => _Results.ForEach(r => r.VisitAll(action));
 
     internal override bool VisitAllSearch(Predicate<RuleConvertResult> predicate) => visitAllSearch(predicate, _Results);

@@ -781,8 +781,9 @@ namespace PowerShellCnv.Business.Sherpa
                     var designerItems = ProcessData.ClassFriendToLinker.get_DesignerItems(in sherpaPage);
                     designerItems.Clear();
                     designerItemsBefore.ForEach(designerItems.Add);
-                    ProcessData.ClassFriendToLinker.get_Connections(in sherpaPage).Clear();
-                    ProcessData.ClassFriendToLinker.get_Connections(in sherpaPage).AddRange(connectionsBefore);
+                    var connections = ProcessData.ClassFriendToLinker.get_Connections(in sherpaPage);
+                    connections.Clear();
+                    connections.AddRange(connectionsBefore);
                     //If exception  on the more complex case, then we should not change it at all.
                     //This case is unsafe for linking 
                     doWhileItem.Content.DisplayName = $"Error({e.Message}) at DoWhile converting, so 'While'(but should DoWhile!) cycle used instead of DoWhile.";
